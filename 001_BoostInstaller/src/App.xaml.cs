@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Boost.Installer;
+
+public partial class App : Application
+{
+}

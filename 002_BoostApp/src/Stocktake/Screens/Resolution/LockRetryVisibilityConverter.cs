@@ -1,0 +1,26 @@
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+
+namespace Boost.App.Stocktake.Screens.Resolution;
+
+public sealed class LockRetryVisibilityConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        // Any value that is not a ResolutionLockState hides the control. It is shown only in the
+        // Unavailable, Retrying and TimedOut states.
+        var show = value is ResolutionLockState state &&
+                   (state == ResolutionLockState.Unavailable ||
+                    state == ResolutionLockState.Retrying ||
+                    state == ResolutionLockState.TimedOut);
+
+        return show ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    /// <summary>
+    /// This is a one-way binding, so there is no conversion from Visibility back to a lock state.
+    /// </summary>
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
