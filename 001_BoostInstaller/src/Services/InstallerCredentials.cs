@@ -1,3 +1,4 @@
+using System.IO;
 namespace Boost.Installer.Services;
 
 public static class InstallerCredentials
