@@ -49,7 +49,7 @@ namespace Boost.App.Reports
         private bool _disposed;
 
         /// <summary>The maintained attribute columns.</summary>
-        private static readonly string[] MaintainedColumns = { "Name", "TIGJobTitle", "ZENLAVOTitle", "CostCentre" };
+        private static readonly string[] MaintainedColumns = { "Name", "BRARELIOJobTitle", "ZENLAVOTitle", "CostCentre" };
 
         private const string MissingAttributesFilterKey = "__MissingAttributes";
         private const string ModuleColumn = "Module";

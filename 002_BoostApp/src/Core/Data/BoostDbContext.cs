@@ -2,14 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Data;
-using Boost.App.Core.Data.Context;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using Boost.App.QuickActions;
 using Boost.App.Stocktake;
 using Microsoft.Data.SqlClient;
 using System.Data.Common;
-using Boost.App.Finance.MarginReport;
 
 namespace Boost.App.Core.Data
 {

@@ -116,8 +116,7 @@ namespace Boost.App.Core.Interfaces
             try
             {
                 List<DataGridColumnSettings> settings = CreateSettingsFromColumns();
-                // The save result is discarded, so a failed write goes unreported.
-                _ = _settingsManager.SaveDataGridSettings(_settingsPath!, settings);
+                _settingsManager.SaveDataGridSettings(_settingsPath!, settings);
             }
             catch (Exception)
             {
@@ -282,7 +281,7 @@ namespace Boost.App.Core.Interfaces
                     }),
                 ];
 
-                _ = _settingsManager.SaveDataGridSettings(_settingsPath!, settings);
+                _settingsManager.SaveDataGridSettings(_settingsPath!, settings);
             }
             catch (Exception)
             {

@@ -99,9 +99,9 @@ public class NavigationItem : INotifyPropertyChanged
     public bool HasChildren => Children.Count > 0;
 
     /// <summary>
-    /// Only functions and reports can be pinned.
+    /// Only actions and reports can be pinned.
     /// </summary>
-    public bool CanBePinned => Type is NavigationItemType.Function or NavigationItemType.Report;
+    public bool CanBePinned => Type is NavigationItemType.Action or NavigationItemType.Report;
 
     public bool IsEnabled
     {

@@ -104,15 +104,15 @@ public sealed class ReportPaginator : DocumentPaginator
         // by exactly the same values, so the two must change together or content will overflow the
         // page or leave gaps.
         _metrics = new PageLayoutMetrics(
-            ContentHeight: pageHeight - PageMargin * 2 - _headerBandHeight,
+            BodyHeight: pageHeight - PageMargin * 2 - _headerBandHeight,
             ParametersHeight: document.ParameterLines.Count * _lineHeight + 6,
             TitleHeight: TableTitleSpaceAbove + LineHeight(BoldTypeface, TableTitleFontSize) + TableTitleSpaceBelow,
             HeadingsHeight: MeasureHeadingsHeight(),
             RowHeight: RowTopPadding + _lineHeight + RowBottomPadding,
             FootnoteHeight: MeasureFootnoteHeight(),
-            MeasureParagraph: ParagraphHeight);
+            ParagraphHeight: ParagraphHeight);
 
-        // Pages must be set last, because Layout reads _metrics and MeasureParagraph, and those
+        // Pages must be set last, because Layout reads _metrics and its ParagraphHeight, and those
         // need every field above.
         Pages = ReportPageLayoutEngine.Layout(document, _metrics);
     }
@@ -406,7 +406,7 @@ public sealed class ReportPaginator : DocumentPaginator
         }
 
         // The rule sits HeaderBandSpaceBelow above the end of the band, and content starts at the
-        // returned y just below it. This must agree with the ContentHeight subtraction in the
+        // returned y just below it. This must agree with the BodyHeight subtraction in the
         // constructor.
         double ruleY = PageMargin + _headerBandHeight - HeaderBandSpaceBelow;
         dc.DrawLine(LightRulePen, new Point(left, ruleY), new Point(right, ruleY));

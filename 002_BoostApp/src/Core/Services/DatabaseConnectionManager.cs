@@ -125,7 +125,7 @@ public class DatabaseConnectionManager
 
         // The refresh call reloads the string from the edited settings; the next pass reads that
         // refreshed value.
-        ConnectionStringProvider.GetBoostConnectionString(_configuration, refresh: true);
+        ConnectionStringProvider.GetBoostConnectionString(_configuration, refreshCredentials: true);
         retryCount++;
       }
       catch (ConnectionStringProvider.SqlCredentialsException)
@@ -141,7 +141,7 @@ public class DatabaseConnectionManager
           return false;
         }
 
-        ConnectionStringProvider.GetBoostConnectionString(_configuration, refresh: true);
+        ConnectionStringProvider.GetBoostConnectionString(_configuration, refreshCredentials: true);
         retryCount++;
       }
       catch (Exception ex)
@@ -154,7 +154,7 @@ public class DatabaseConnectionManager
             "Error",
             BoostMessageBoxType.Error,
             BoostMessageBoxButtons.OK,
-            ex: ex);
+            exception: ex);
 
           Application.Current.Shutdown(1);
         });
@@ -212,7 +212,7 @@ public class DatabaseConnectionManager
           return false;
         }
 
-        ConnectionStringProvider.GetZenlavoConnectionString(_configuration, refresh: true);
+        ConnectionStringProvider.GetZenlavoConnectionString(_configuration, refreshCredentials: true);
         retryCount++;
       }
       catch (ConnectionStringProvider.SqlCredentialsException)
@@ -228,7 +228,7 @@ public class DatabaseConnectionManager
           return false;
         }
 
-        ConnectionStringProvider.GetZenlavoConnectionString(_configuration, refresh: true);
+        ConnectionStringProvider.GetZenlavoConnectionString(_configuration, refreshCredentials: true);
         retryCount++;
       }
       catch (Exception ex)
@@ -241,7 +241,7 @@ public class DatabaseConnectionManager
             "Error",
             BoostMessageBoxType.Error,
             BoostMessageBoxButtons.OK,
-            ex: ex);
+            exception: ex);
 
           Application.Current.Shutdown(1);
         });

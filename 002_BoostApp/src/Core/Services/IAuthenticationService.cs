@@ -1,3 +1,4 @@
+using Boost.App.Stocktake;
 using Boost.App.Core.Models;
 
 namespace Boost.App.Core.Services;

@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Boost.App.Core.Interfaces;
 using Boost.App.Core.Models;
+using Boost.App.Stocktake;
 using Boost.App.UI.Windows;
 
 namespace Boost.App.Core.Services

@@ -100,8 +100,8 @@ namespace Boost.App.Core.Services
             }
 
             var compatibility = parsed >= MinimumVersion
-                ? ZenlavoCompatibility.MatchesMinimum
-                : ZenlavoCompatibility.Lower;
+                ? ZenlavoCompatibility.Compatible
+                : ZenlavoCompatibility.TooOld;
 
             return new ZenlavoCompatibilityResult
             {

@@ -54,7 +54,7 @@ namespace Boost.App.Reports.EnterpriseManager
                 // User is the key and is never copied; every other column is overwritten, so a
                 // null field in entry clears the stored value.
                 existing.Name        = entry.Name;
-                existing.TIGJobTitle = entry.TIGJobTitle;
+                existing.BRARELIOJobTitle = entry.BRARELIOJobTitle;
                 existing.ZENLAVOTitle   = entry.ZENLAVOTitle;
                 existing.CostCentre  = entry.CostCentre;
                 existing.Notes       = entry.Notes;
