@@ -17,6 +17,9 @@ public static class InstallerCredentials
         var payload = username + Delimiter + password;
         var encrypted = InstallerEncryption.Encrypt(payload, encryptionKey);
         var filePath = Path.Combine(targetDirectory, CredentialsFileName);
+        // A file left Hidden by an earlier install refuses to be overwritten until its attributes
+        // are cleared.
+        if (File.Exists(filePath)) File.SetAttributes(filePath, FileAttributes.Normal);
         File.WriteAllBytes(filePath, encrypted);
 
         // Hiding the file is best effort; if it fails, the install goes on.

@@ -19,6 +19,9 @@ public static class InstallerEncryption
         aes.GenerateKey();
 
         var keyPath = Path.Combine(targetDirectory, KeyFileName);
+        // A key left Hidden and System by an earlier install refuses to be overwritten until its
+        // attributes are cleared.
+        if (File.Exists(keyPath)) File.SetAttributes(keyPath, FileAttributes.Normal);
         File.WriteAllBytes(keyPath, aes.Key);
 
         // Setting Hidden and System is best effort; any error is ignored.
