@@ -8,7 +8,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 #region Public Types
 
 /// <summary>
-///     A preset date range used by <see cref="DateRangePresetSelector" />.
+///     A preset date range used by <see cref="DateRangePresetSelector" />. Cy and Fy presets refer
+///     to calendar-year and financial-year ranges.
 /// </summary>
 public enum DateRangePreset
 {

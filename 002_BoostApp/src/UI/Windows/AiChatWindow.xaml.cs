@@ -79,8 +79,8 @@ namespace Boost.App.UI.Windows
                 // current core each time it runs.
                 _seeder = new PortalSessionSeeder(_authService, () => ChatWebView.CoreWebView2, _expectedOrigin);
                 // Seeding runs before the first navigation so the portal starts with the session
-                // already in place; reload is false because nothing is loaded yet.
-                await _seeder.SeedAsync(reload: false);
+                // already in place; there is no current document to apply it to yet.
+                await _seeder.SeedAsync(applyToCurrentDocument: false);
 
                 ChatWebView.CoreWebView2.Settings.IsStatusBarEnabled = false;
                 ChatWebView.CoreWebView2.NavigationCompleted += OnNavigationCompleted;

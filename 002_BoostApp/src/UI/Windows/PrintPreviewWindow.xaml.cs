@@ -13,7 +13,7 @@ using System.Windows.Xps;
 using System.Windows.Xps.Packaging;
 using Boost.App.Core.Models;
 using Boost.App.Core.Services;
-using MessageBox = BoostMessageBox;
+using MessageBox = Boost.App.UI.Windows.BoostMessageBox;
 
 namespace Boost.App.UI.Windows
 {
