@@ -1,3 +1,4 @@
+using System.IO;
 namespace Boost.App.Documentation.Content;
 public static class DocsResourceResolver
 {

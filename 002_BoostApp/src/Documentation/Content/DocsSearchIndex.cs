@@ -127,7 +127,7 @@ public sealed class DocsSearchIndex
                 article.Path,
                 article.Title,
                 Anchor: null,
-                Heading: null,
+                HeadingText: null,
                 MakeSnippet(hit.Entry.Sections[0].Body, terms));
         }
         return new DocsSearchResult(

@@ -1,3 +1,4 @@
+using System.IO;
 using System.ComponentModel;
 using Boost.App.Documentation.Content;
 using Boost.App.Core.Logging;
@@ -139,7 +140,7 @@ public sealed partial class DocumentationViewModel : ObservableObject
     {
         DocsRefreshResult result = await _sessionCheck.CheckAsync(reason);
 
-        if (result == DocsRefreshResult.Unchanged)
+        if (result == DocsRefreshResult.UpToDate)
         {
             string? current = _cache.CurrentBundlePath;
             // Compares case-insensitively because the cache path and the loaded path are file
