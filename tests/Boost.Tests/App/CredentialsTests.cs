@@ -35,7 +35,7 @@ public class CredentialsTests
     }
 
     [Fact]
-    public void ApplicationSavedCredentials_RoundTripOverHiddenFile()
+    public void ApplicationSavedCredentials_ReplaceTheInstallers()
     {
         using var shared = new SharedRoot();
         var logger = new InstallLogger();

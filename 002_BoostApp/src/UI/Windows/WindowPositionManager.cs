@@ -29,18 +29,18 @@ namespace Boost.App.UI.Windows
         public static Point GetMonitorCenter() =>
             Center(_launchWorkArea, Application.Current?.MainWindow is { } main ? VisualTreeHelper.GetDpi(main) : new DpiScale(1, 1));
 
-        /// <summary>Centres the window on the launch monitor once its size is known.</summary>
+        /// <summary>Centres the window on the launch monitor once its size is known, before it is drawn.</summary>
         public static void CenterOnLaunchMonitor(Window window)
         {
             window.WindowStartupLocation = WindowStartupLocation.Manual;
-            void Place(object? sender, EventArgs e)
+            void Place(object sender, RoutedEventArgs e)
             {
-                window.ContentRendered -= Place;
+                window.Loaded -= Place;
                 var center = GetLaunchMonitorCenter(window);
                 window.Left = center.X - window.ActualWidth / 2;
                 window.Top = center.Y - window.ActualHeight / 2;
             }
-            window.ContentRendered += Place;
+            window.Loaded += Place;
         }
 
         /// <summary>Saves the work area of the monitor the window is on.</summary>
