@@ -144,7 +144,8 @@ public sealed class NavigationService : INotifyPropertyChanged
         return item.IsEnabled;
     }
 
-    private static IEnumerable<NavigationItem> Flatten(IEnumerable<NavigationItem> items) =>
+    /// <summary>Every item of the tree, each before its children.</summary>
+    internal static IEnumerable<NavigationItem> Flatten(IEnumerable<NavigationItem> items) =>
         items.SelectMany(i => Flatten(i.Children).Prepend(i));
 
     private static ObservableCollection<NavigationItem> BuildStructure()

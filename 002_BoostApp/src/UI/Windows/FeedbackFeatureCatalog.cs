@@ -1,5 +1,6 @@
 using Boost.App.Core;
 using Boost.App.Core.Models;
+using Boost.App.Core.Services;
 
 namespace Boost.App.UI.Windows
 {
@@ -12,7 +13,7 @@ namespace Boost.App.UI.Windows
         {
             var options = new List<FeatureOption> { new(General, null!, null!) };
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var item in Flatten(structure))
+            foreach (var item in NavigationService.Flatten(structure))
             {
                 if (string.IsNullOrEmpty(item.RequiredFeature) || !seen.Add(item.RequiredFeature)) continue;
                 if (BoostFeatures.ResolveAccessEntry(item.RequiredFeature) is not var (feature, subFeature)) continue;
@@ -21,8 +22,5 @@ namespace Boost.App.UI.Windows
             }
             return options;
         }
-
-        private static IEnumerable<NavigationItem> Flatten(IEnumerable<NavigationItem> items) =>
-            items.SelectMany(i => Flatten(i.Children).Prepend(i));
     }
 }
