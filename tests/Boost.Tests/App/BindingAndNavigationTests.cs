@@ -48,10 +48,10 @@ public class BindingAndNavigationTests
         Assert.False(tampered.IsProvisioned);
     }
 
-    private static async Task<(NavigationService Navigation, AuthenticationService Auth, FakeHttpHandler Api)> SignedIn(string features, bool sessionValid = true)
+    private static async Task<(NavigationService Navigation, AuthenticationService Auth, FakeHttpHandler Api)> SignedIn(string features, bool sessionValid = true, HttpStatusCode sessionStatus = HttpStatusCode.OK)
     {
         using var temp = new TempDir();
-        var api = new FakeHttpHandler((request, body) => new HttpResponseMessage(HttpStatusCode.OK)
+        var api = new FakeHttpHandler((request, body) => new HttpResponseMessage(body!.Contains("\"login\"") ? HttpStatusCode.OK : sessionStatus)
         {
             Content = new StringContent(body!.Contains("\"login\"")
                 ? $$$"""{"success":true,"token":"t","sessionId":1,"features":[{{{features}}}],"user":{"id":1},"organization":{"id":2}}"""
@@ -113,10 +113,19 @@ public class BindingAndNavigationTests
         navigation.TogglePin(stocktake);
         Assert.Empty(navigation.PinnedItems);
 
-        var (ended, _, _) = await SignedIn("\"BOOST.STOCKTAKE.ADMIN\"", sessionValid: false);
-        SessionValidationResult? failed = null;
+        // A session the server has ended is reported once; the caller's logout clears it.
+        var (ended, endedAuth, _) = await SignedIn("\"BOOST.STOCKTAKE.ADMIN\"", sessionValid: false);
+        SessionValidationResult? failed = null, terminated = null;
         ended.SessionValidationFailed += (_, r) => failed = r;
+        endedAuth.SessionTerminated += (_, r) => terminated = r;
         await ended.NavigateToAsync(All(ended.NavigationStructure).Single(i => i.TargetContent == "Stocktake"));
-        Assert.Equal(SessionValidationStatus.SessionTerminated, failed!.Status);
+        Assert.Equal((SessionValidationStatus.SessionTerminated, false), (failed!.Status, failed.IsValid));
+        Assert.Null(terminated);
+        Assert.True(endedAuth.IsAuthenticated);
+
+        // A server fault is no answer about the session.
+        var (unreachable, unreachableAuth, _) = await SignedIn("\"BOOST.STOCKTAKE.ADMIN\"", sessionStatus: HttpStatusCode.ServiceUnavailable);
+        Assert.Equal(SessionValidationStatus.NetworkUnavailable, (await unreachableAuth.ValidateSessionAsync()).Status);
+        Assert.True(unreachableAuth.IsAuthenticated);
     }
 }

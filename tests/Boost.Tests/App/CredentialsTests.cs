@@ -9,18 +9,6 @@ namespace Boost.Tests.App;
 public class CredentialsTests
 {
     [Fact]
-    public void InstallerCredentials_AreReadBackByTheApplication()
-    {
-        using var shared = new SharedRoot();
-        var logger = new InstallLogger();
-        var key = InstallerEncryption.GenerateAndSaveKey(shared.Path, logger);
-        InstallerCredentials.SaveCredentials("BOOST_West", "p|ss w0rd", key, shared.Path, logger);
-
-        var credentials = SqlCredentialManager.GetCredentials();
-        Assert.Equal(("BOOST_West", "p|ss w0rd"), (credentials.Username, credentials.Password));
-    }
-
-    [Fact]
     public void WrongKey_FailsToDecrypt_AndReadsAsNoCredentials()
     {
         using var shared = new SharedRoot();

@@ -62,6 +62,19 @@ public class ReportPageLayoutEngineTests
     }
 
     [Fact]
+    public void GrandTotalOnANewPage_CarriesNoClosedGroupHeader()
+    {
+        // Parameters 20 + title 10 + headings 10 + header, four rows and subtotal 60 fill the first page.
+        var rows = new List<PrintRow> { new(PrintRowKind.GroupHeader, ["Store A"]) };
+        rows.AddRange(Enumerable.Range(1, 4).Select(i => Detail("r" + i)));
+        rows.Add(new PrintRow(PrintRowKind.Subtotal, ["", "4"]));
+        rows.Add(new PrintRow(PrintRowKind.GrandTotal, ["", "4"], "Total"));
+        var pages = ReportPageLayoutEngine.Layout(Document(Table([.. rows])), Metrics);
+
+        Assert.Equal([(6, false)], pages[1].Items.Where(i => i.Kind == PageItemKind.Row).Select(i => (i.Index, i.Continued)));
+    }
+
+    [Fact]
     public void PageBreak_ForcesANewPage_AndParagraphsMoveWhole()
     {
         var pages = ReportPageLayoutEngine.Layout(

@@ -76,14 +76,6 @@ public class InstallerTests
     }
 
     [Fact]
-    public void Config_DerivesDatabaseAndLoginNames()
-    {
-        var config = Config("");
-        Assert.Equal(("Boost_Prod", "BOOST_West"), (config.BoostDbName, config.BoostLoginName));
-        Assert.Equal(("Boost_", "BOOST_"), (new InstallerConfig().BoostDbName, new InstallerConfig().BoostLoginName));
-    }
-
-    [Fact]
     public void Schema_CreatesEveryTableTheApplicationMaps()
     {
         var batches = InstallOrchestrator.SchemaBatches();

@@ -88,7 +88,7 @@ public static class ReportPageLayoutEngine
                 {
                     NewPage();
                     Opening(continued: true);
-                    if (groupHeader is int g && rows[r].Kind != PrintRowKind.GroupHeader)
+                    if (groupHeader is int g && rows[r].Kind is not (PrintRowKind.GroupHeader or PrintRowKind.GrandTotal))
                         Add(new PageItem(PageItemKind.Row, blockIndex, g, true), _metrics.RowHeight);
                 }
 
@@ -96,6 +96,8 @@ public static class ReportPageLayoutEngine
                 {
                     if (rows[r].Kind == PrintRowKind.GroupHeader) groupHeader = r;
                     Add(new PageItem(PageItemKind.Row, blockIndex, r, false), _metrics.RowHeight);
+                    // A group ends at its subtotal (or at the grand total).
+                    if (rows[r].Kind is PrintRowKind.Subtotal or PrintRowKind.GrandTotal) groupHeader = null;
                 }
             }
 

@@ -160,14 +160,16 @@ public sealed class AuthenticationService : IAuthenticationService
             var envelope = await ReadAsync<ApiResponse<object>>(reply);
             if (reply.IsSuccessStatusCode && envelope is { Success: true })
                 return new SessionValidationResult { IsValid = true, Status = SessionValidationStatus.Valid };
+            // A server fault or a body that is not the API's envelope says nothing about the session.
+            if ((int)reply.StatusCode >= 500 || envelope is null)
+                return new SessionValidationResult { Status = SessionValidationStatus.NetworkUnavailable, Message = $"The server answered {(int)reply.StatusCode}." };
 
-            var result = new SessionValidationResult
+            // The caller ends the session (its logout flushes what the session still holds).
+            return new SessionValidationResult
             {
                 Status = SessionValidationStatus.SessionTerminated,
-                Message = envelope?.Message is { Length: > 0 } message ? message : "Your session has ended.",
+                Message = envelope.Message is { Length: > 0 } message ? message : "Your session has ended.",
             };
-            await TerminateAsync(result);
-            return result;
         }
         catch (HttpRequestException ex)
         {
@@ -183,7 +185,7 @@ public sealed class AuthenticationService : IAuthenticationService
             Status = SessionValidationStatus.SessionTerminated,
             Message = "Your session has expired. Please sign in again.",
         });
-        return true;
+        return false;
     }
 
     public async Task<ApiResponse<object>> ChangePasswordAsync(string currentPassword, string newPassword)
