@@ -446,7 +446,7 @@ public partial class App : Application
             string currentVersionString = $"{currentVersion.Major}.{currentVersion.Minor}.{currentVersion.Build}";
 
             using HttpClient http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-            UpdateCheckResult check;
+            UpdateCheckResult? check;
             using (CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
             {
                 UpdateApiClient updateClient = new UpdateApiClient(http);
@@ -463,10 +463,10 @@ public partial class App : Application
                 case TransitionDecision.None:
                     return false;
 
-                case TransitionDecision.Handoff:
+                case TransitionDecision.RelaunchViaLauncher:
                     return TryRelaunchViaLauncher(root, boostExe);
 
-                case TransitionDecision.RunTransition:
+                case TransitionDecision.Transform:
                 {
                     string launcherPath = Path.Combine(AppContext.BaseDirectory, "BoostLauncher.exe");
                     if (!File.Exists(launcherPath))
