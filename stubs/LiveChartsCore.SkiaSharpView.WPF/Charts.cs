@@ -75,7 +75,7 @@ public class PieChart : ChartImage
     public IEnumerable<ISeries>? Series { get => (IEnumerable<ISeries>?)GetValue(SeriesProperty); set => SetValue(SeriesProperty, value); }
 
 #pragma warning disable CS0067 // a still image is never hovered
-    public event ChartPointsHandler? HoveredPointsChanged;
+    public event ChartPointHoverHandler? HoveredPointsChanged;
 #pragma warning restore CS0067
 
     protected override InMemorySkiaSharpChart Build(int width, int height) =>

@@ -64,11 +64,12 @@ namespace Boost.App.Reports
         /// <param name="startDate">The start date filter.</param>
         /// <param name="endDate">The end date filter.</param>
         /// <returns>A task that represents the asynchronous operation. The task result contains the detail data.</returns>
-        protected override Task<System.Collections.Generic.List<object>> FetchDetailAsync(string startDate, string endDate)
+        protected override async Task<System.Collections.Generic.List<object>> FetchDetailAsync(string startDate, string endDate)
         {
             // Returns the per-product rows for the whole date range; choosing a partner does not
-            // trigger another query here.
-            return _boostDbContext.CW_GetFpSalesByProduct(startDate, endDate);
+            // trigger another query here. It runs beside the summary, so on a context of its own.
+            await using var detailContext = _dbContextFactory.CreateDbContext();
+            return await detailContext.CW_GetFpSalesByProduct(startDate, endDate);
         }
 
         /// <summary>

@@ -15,7 +15,6 @@ using Boost.App.UI.Windows;
 using Boost.App.Core.Data;
 using Boost.App.Core.Interfaces;
 using Boost.App.Core.Services;
-using Boost.App.Repositories;
 using Microsoft.EntityFrameworkCore;
 
 namespace Boost.App.Reports

@@ -42,7 +42,9 @@ namespace Boost.App.Reports
 
         protected override async Task<List<object>> FetchDetailAsync(string startDate, string endDate)
         {
-            return await _boostDbContext.CW_GetFpSalesByProduct_Priv(startDate, endDate);
+            // Runs beside the summary, so on a context of its own.
+            await using var detailContext = _dbContextFactory.CreateDbContext();
+            return await detailContext.CW_GetFpSalesByProduct_Priv(startDate, endDate);
         }
 
         /// <summary>

@@ -15,17 +15,13 @@ using System.Linq;
 using System.ComponentModel.DataAnnotations;
 using System.Diagnostics.Eventing.Reader;
 using Boost.App.Reports.EnterpriseManager;
-using Boost.App.Reports.Utilities;
 using Boost.App.UI.Controls;
-using Boost.App.UI.Utilities;
 using Boost.Deployment.Apps;
-using Boost.App.Core.Configuration;
 using ClosedXML.Excel;
 using System.Collections.Generic;
 using System.Diagnostics;
 using Boost.App.Core.Services;
 using System.Windows.Threading;
-using Boost.App.Reports.TableOfIndentures;
 
 namespace Boost.App.Reports
 {

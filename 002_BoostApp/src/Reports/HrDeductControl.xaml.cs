@@ -501,7 +501,7 @@ namespace Boost.App.Reports
             // Redirect back to prior window
             if (Window.GetWindow(this) is Boost.App.UI.Windows.MainWindowContainer main)
             {
-                main.NavigateBack(preserveBreadcrumbs: true);
+                main.NavigateBack(skipConfirmation: true);
             }
         }
 
@@ -720,10 +720,8 @@ namespace Boost.App.Reports
                     deductionsSheet,
                     columnConfig,
                     _originalDataTable,
-                    dateFilters: null,
                     startRow: 1,
-                    startColumn: 1,
-                    applyFormatting: true);
+                    startColumn: 1);
 
                 workbook.SaveAs(fileName);
             });

@@ -1,4 +1,5 @@
 using System.Data;
+using System.IO;
 using System.Globalization;
 using System.Text;
 using System.Windows;
@@ -10,7 +11,6 @@ using Microsoft.EntityFrameworkCore;
 using Boost.App.Core.Data;
 using Boost.App.Core;
 using Boost.App.Core.Services;
-using Boost.App.Core.Constants;
 using Boost.App.UI.Components;
 using ClosedXML.Excel;
 

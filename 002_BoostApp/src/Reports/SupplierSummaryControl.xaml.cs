@@ -644,7 +644,7 @@ namespace Boost.App.Reports
             _globalLoadingService?.Reset();
 
             BoostMessageBox.Show("No supplier records were found in the system.", "No Results Found",
-                BoostMessageBoxType.Information, BoostMessageBoxButtons.OK, parentWindow: Window.GetWindow(this));
+                BoostMessageBoxType.Information, BoostMessageBoxButtons.OK, owner: Window.GetWindow(this));
         }
 
         private void UpdateAllEmptyStates()

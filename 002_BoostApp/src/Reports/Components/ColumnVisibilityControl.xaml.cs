@@ -161,7 +161,7 @@ public partial class ColumnVisibilityControl : UserControl
 	/// Obsolete: Use Initialize(DataGrid, string, IEnumerable&lt;string&gt;) instead.
 	/// </summary>
 	[Obsolete( "Use Initialize(DataGrid, string, IEnumerable<string>) instead" )]
-	public void Initialize( DataGrid dataGrid, string? settingsIdentifier = null, string? requiredColumn = null )
+	public void Initialize( DataGrid dataGrid, string? settingsIdentifier, string? requiredColumn )
 	{
 		// A null or empty name means no required columns, not a column named "".
 		var requiredColumns = string.IsNullOrEmpty( requiredColumn ) ? Array.Empty<string>() : new[] { requiredColumn };

@@ -204,7 +204,7 @@ public sealed class ColumnFilterCoordinator : IDisposable
         }
 
         // Synthetic filters (header search) read the whole row; they need no column support.
-        foreach ((string Key, _, Func<DataRow, object?> Selector) syntheticFilter in _syntheticFilters)
+        foreach ((string Key, string Label, Func<DataRow, object?> Selector) syntheticFilter in _syntheticFilters)
         {
             string key = syntheticFilter.Key;
             Func<DataRow, object?> selector = syntheticFilter.Selector;
@@ -553,7 +553,7 @@ public sealed class ColumnFilterCoordinator : IDisposable
 
         // Synthetic filters have no column, so they are always enabled and always receive their
         // selection.
-        foreach ((string Key, _, _) syntheticFilter in _syntheticFilters)
+        foreach ((string Key, string Label, Func<DataRow, object?> Selector) syntheticFilter in _syntheticFilters)
         {
             engine.SetSelection(syntheticFilter.Key, _selections[syntheticFilter.Key]);
         }

@@ -19,7 +19,7 @@ public static class ChartImageExporter
     /// <summary>Cartesian chart → PNG bytes.</summary>
     public static byte[] RenderCartesian(IEnumerable<ISeries> series,
         ICartesianAxis[] xAxes, ICartesianAxis[] yAxes, RectangularSection[] sections,
-        int width, int height)
+        int width = 720, int height = 360)
     {
         // Off-screen charts need the SkiaSharp backend and mappers registered before they are
         // built.
