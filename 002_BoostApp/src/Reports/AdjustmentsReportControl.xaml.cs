@@ -542,7 +542,7 @@ public sealed partial class AdjustmentsReportControl : IReportControl, IDisposab
 
         try
         {
-            string filterExpression = BuildFilterExpression();
+            string filterExpression = AdjustmentsReportRules.BuildFilterExpression(IncludeTransfersCheckBox.IsChecked == true, SearchTextBox.Text);
 
             if (string.IsNullOrEmpty(filterExpression))
             {
@@ -607,47 +607,6 @@ public sealed partial class AdjustmentsReportControl : IReportControl, IDisposab
         }
     }
 
-    private string BuildFilterExpression()
-    {
-        var filters = new List<string>();
-
-        // Transfers are left out unless the box is ticked. This assumes IsTransfer is stored as 0
-        // or 1.
-        if (IncludeTransfersCheckBox.IsChecked != true)
-            filters.Add("IsTransfer = 0");
-
-        string searchText = SearchTextBox.Text.Trim();
-
-        // With no search text, the filter is only the transfer clause, or an empty string when
-        // transfers are included.
-        if (string.IsNullOrEmpty(searchText))
-            return string.Join(" AND ", filters);
-
-        // The search text is escaped for a DataColumn LIKE expression. [, ], * and % are wrapped
-        // in brackets to match literally, and a single quote is doubled. For example, "O'Brien
-        // 50%" becomes "O''Brien 50[%]".
-        var escapedBuilder = new StringBuilder();
-        foreach (char ch in searchText)
-        {
-            if (ch is '[' or ']' or '*' or '%')
-                escapedBuilder.Append('[').Append(ch).Append(']');
-            else if (ch == '\'')
-                escapedBuilder.Append("''");
-            else
-                escapedBuilder.Append(ch);
-        }
-
-        string escapedText = escapedBuilder.ToString();
-
-        filters.Add(
-            $"(Supplier LIKE '%{escapedText}%' OR " +
-            $"AP_Invoice_Num LIKE '%{escapedText}%' OR " +
-            $"StyleItem LIKE '%{escapedText}%' OR " +
-            $"ColorDesc LIKE '%{escapedText}%' OR " +
-            $"Invent_Num LIKE '%{escapedText}%')");
-
-        return string.Join(" AND ", filters);
-    }
 
     private void GroupItem_Loaded(object sender, RoutedEventArgs e)
     {
@@ -697,17 +656,6 @@ public sealed partial class AdjustmentsReportControl : IReportControl, IDisposab
         }
     }
 
-    public class StoreSummaryRow
-    {
-        public string Store { get; init; } = string.Empty;
-        public string StoreName { get; init; } = string.Empty;
-        public decimal Plus { get; init; }
-        public decimal Minus { get; init; }
-        public decimal Net { get; init; }
-        public bool IsGrandTotal { get; init; }
-        public string SortKey { get; init; } = string.Empty;
-    }
-
     private void UpdateSummary()
     {
         if (_filteredDataTable == null || _filteredDataTable.Rows.Count == 0)
@@ -716,48 +664,7 @@ public sealed partial class AdjustmentsReportControl : IReportControl, IDisposab
             return;
         }
 
-        var storeGroups = _filteredDataTable.AsEnumerable()
-            .GroupBy(r => r["Store_Loc"].ToString() ?? "")
-            .Select(g =>
-                {
-                    (string gui_Store, string gui_StoreName) storeInfo = LookupStoreDisplay(g.Key);
-
-                    // Rows with a null cost are skipped rather than counted as zero.
-                    List<decimal>? validCosts = g
-                        .Where(r => r["CalcGrossMat"] != DBNull.Value)
-                        .Select(r => Convert.ToDecimal(r["CalcGrossMat"]))
-                        .ToList();
-
-                    // Positive and negative costs are totalled separately, and zeros go into
-                    // neither. For example, costs 10, -4, 3 and 0 give Plus 13, Minus -4 and Net
-                    // 9.
-                    decimal plusTotal = validCosts.Where(v => v > 0).Sum();
-                    decimal minusTotal = validCosts.Where(v => v < 0).Sum();
-
-                    return new StoreSummaryRow
-                    {
-                        Store = storeInfo.gui_Store,
-                        StoreName = storeInfo.gui_StoreName,
-                        Plus = plusTotal, Minus = minusTotal, Net = plusTotal + minusTotal,
-                        SortKey = g.Key
-                    };
-                }
-            )
-            .OrderBy(s => s.SortKey)
-            .ToList();
-
-        // The grand-total row is added after the OrderBy, so it is always last. Its "ZZZZ" SortKey
-        // does not affect that order.
-        storeGroups.Add(new StoreSummaryRow
-        {
-            Store = "",
-            StoreName = "Grand Total",
-            Plus = storeGroups.Sum(s => s.Plus),
-            Minus = storeGroups.Sum(s => s.Minus),
-            Net = storeGroups.Sum(s => s.Net),
-            SortKey = "ZZZZ",
-            IsGrandTotal = true
-        });
+        var storeGroups = AdjustmentsReportRules.BuildStoreSummary(_filteredDataTable.AsEnumerable(), LookupStoreDisplay);
 
         SummaryGrid.ItemsSource = storeGroups;
         SummaryGroupBox.Visibility = Visibility.Visible;

@@ -351,7 +351,7 @@ namespace Boost.App.Reports
                 // Update date info label
                 _parameterInfoTextBlock.Text =
                     $"Date Range: {_dateRangeSelector.SelectedPresetDisplayName} | " +
-                    $"{FormatDateDisplay(startDate)} to {FormatDateDisplay(endDate)}";
+                    $"{CwFpPurchasesRules.FormatDateDisplay(startDate)} to {CwFpPurchasesRules.FormatDateDisplay(endDate)}";
 
                 // Reset detail area
                 _detailGrid.Visibility = Visibility.Collapsed;
@@ -567,13 +567,6 @@ namespace Boost.App.Reports
             return dt;
         }
 
-        private static string FormatDateDisplay(string yyyymmdd)
-        {
-            // The input is expected as yyyyMMdd and shown as dd/MM/yy. For example, "20240731"
-            // becomes "31/07/24". Any other length is returned unchanged.
-            if (yyyymmdd.Length != 8) return yyyymmdd;
-            return $"{yyyymmdd.Substring(6, 2)}/{yyyymmdd.Substring(4, 2)}/{yyyymmdd.Substring(2, 2)}";
-        }
 
         #endregion
 
@@ -651,8 +644,8 @@ namespace Boost.App.Reports
                     : ((dynamic)selectedPartner).FranchisePartner as string ?? "Unknown";
 
                 string presetName = _dateRangeSelector.SelectedPresetDisplayName;
-                string startDateFormatted = FormatDateDisplay(startDate);
-                string endDateFormatted = FormatDateDisplay(endDate);
+                string startDateFormatted = CwFpPurchasesRules.FormatDateDisplay(startDate);
+                string endDateFormatted = CwFpPurchasesRules.FormatDateDisplay(endDate);
 
                 await Task.Run(() =>
                 {
@@ -790,7 +783,7 @@ namespace Boost.App.Reports
                 .ToList();
 
             WriteExportTable(ws, headerRow: 5, detailTable, columns,
-                boldRowPredicate: IsDetailTotalRow);
+                boldRowPredicate: CwFpPurchasesRules.IsDetailTotalRow);
         }
 
         // Writes column headers and all DataRows using the supplied column definitions.
@@ -851,13 +844,6 @@ namespace Boost.App.Reports
             ws.Columns().AdjustToContents();
         }
 
-        private static bool IsDetailTotalRow(DataRow row)
-        {
-            string level = row["LevelType"].ToString() ?? "";
-            // Totals rows are bolded in the export. Customer Total rows appear only in the export,
-            // because the grid filter drops them.
-            return level is "Customer Total" or "Product Code Total" or "Product Total";
-        }
 
         #endregion
     }

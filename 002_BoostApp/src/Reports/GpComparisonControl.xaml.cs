@@ -817,7 +817,7 @@ namespace Boost.App.Reports
 
                 // The merge must happen before the tables go to the grids. It adds Grp_ columns to
                 // the billing group table, and the Excel export later looks for those columns.
-                MergeRollupIntoBillingGroupDetail(billingGroupTable, billingGroupRollupTable);
+                GpComparisonRules.MergeRollupIntoBillingGroupDetail(billingGroupTable, billingGroupRollupTable);
 
                 AppLog.Info(
                     $"GP Comparison completed in {swTotal.ElapsedMilliseconds}ms: " +
@@ -933,51 +933,6 @@ namespace Boost.App.Reports
             }
         }
 
-        /// <summary>
-        /// Copies each billing group's rollup values onto every detail row in that group, under
-        /// names prefixed with "Grp_". For example, if rollup row {BillingGroup="B1", QuotedGP=500}
-        /// matches two detail rows in B1, both gain Grp_QuotedGP=500. If the rollup has several
-        /// rows for one group, the first row wins. A null group becomes the key "" via
-        /// DBNull.ToString(). Detail rows with no matching group keep DBNull in the new columns.
-        /// </summary>
-        private static void MergeRollupIntoBillingGroupDetail(DataTable detail, DataTable rollup)
-        {
-            // If the detail table has no columns, the procedure returned no usable shape, and an
-            // empty rollup leaves nothing to copy. Either way the table stays unchanged.
-            if (detail.Columns.Count == 0 || rollup.Rows.Count == 0)
-                return;
-
-            var rollupRows = rollup.Rows.Cast<DataRow>()
-                .GroupBy(r => r["BillingGroup"].ToString() ?? string.Empty)
-                .ToDictionary(g => g.Key, g => g.First());
-
-            foreach (DataColumn sourceColumn in rollup.Columns)
-            {
-                if (sourceColumn.ColumnName == "BillingGroup")
-                    continue;
-
-                var targetName = "Grp_" + sourceColumn.ColumnName;
-                // Each column gets the rollup column's data type, so the values keep their numeric
-                // type for sorting and export. An existing column with the same name is reused.
-                if (!detail.Columns.Contains(targetName))
-                    detail.Columns.Add(targetName, sourceColumn.DataType);
-            }
-
-            foreach (DataRow detailRow in detail.Rows)
-            {
-                var key = detailRow["BillingGroup"].ToString() ?? string.Empty;
-                if (!rollupRows.TryGetValue(key, out var match))
-                    continue;
-
-                foreach (DataColumn sourceColumn in rollup.Columns)
-                {
-                    if (sourceColumn.ColumnName == "BillingGroup")
-                        continue;
-
-                    detailRow["Grp_" + sourceColumn.ColumnName] = match[sourceColumn.ColumnName];
-                }
-            }
-        }
 
         /// <summary>
         /// Grouping is added to the default view shared with the DataView. Adding it a second time

@@ -1152,12 +1152,12 @@ namespace Boost.App.Reports
             var quotes = _quoteDetailsData.AsEnumerable();
 
             // Store average row
-            result.Add(ComputeSalesMetrics(quotes, "STORE AVERAGE", 0));
+            result.Add(QuoteConversionRules.ComputeSalesMetrics(quotes, "STORE AVERAGE", 0));
 
             // Rep row
             var repQuotes = quotes.Where(r =>
                 string.Equals(r.Field<string>("SalesRep1"), salesRepName, StringComparison.OrdinalIgnoreCase));
-            result.Add(ComputeSalesMetrics(repQuotes, salesRepName, 1));
+            result.Add(QuoteConversionRules.ComputeSalesMetrics(repQuotes, salesRepName, 1));
 
             return result;
         }
@@ -1174,12 +1174,12 @@ namespace Boost.App.Reports
             var repGroups = quotes.GroupBy(r => r.Field<string>("SalesRep1")).OrderBy(g => g.Key).ToList();
 
             // Store average row
-            result.Add(ComputeSalesMetrics(quotes, "STORE AVERAGE", 0));
+            result.Add(QuoteConversionRules.ComputeSalesMetrics(quotes, "STORE AVERAGE", 0));
 
             // Per-rep rows
             foreach (var group in repGroups)
             {
-                result.Add(ComputeSalesMetrics(group, group.Key, 1));
+                result.Add(QuoteConversionRules.ComputeSalesMetrics(group, group.Key, 1));
             }
 
             return result;
@@ -1235,59 +1235,11 @@ namespace Boost.App.Reports
             return result;
         }
 
-        private static dynamic ComputeSalesMetrics(IEnumerable<DataRow> rows, string label, int sortOrder)
-        {
-            var list = rows.ToList();
-            int total = list.Count;
-            // A quote counts as converted exactly when ExportDate is non-null; every "converted"
-            // figure below uses this same test, so changing it here without changing the others
-            // makes rates and values disagree.
-            int converted = list.Count(r => r["ExportDate"] != DBNull.Value);
-            decimal totalValue = list.Sum(r => r["QuoteTotal"] is DBNull ? 0m : Convert.ToDecimal(r["QuoteTotal"]));
-            decimal convertedValue = list.Where(r => r["ExportDate"] != DBNull.Value).Sum(r => r["QuoteTotal"] is DBNull ? 0m : Convert.ToDecimal(r["QuoteTotal"]));
-            decimal totalGp = list.Sum(r => r["QuoteGpDol"] is DBNull ? 0m : Convert.ToDecimal(r["QuoteGpDol"]));
-            decimal convertedGp = list.Where(r => r["ExportDate"] != DBNull.Value).Sum(r => r["QuoteGpDol"] is DBNull ? 0m : Convert.ToDecimal(r["QuoteGpDol"]));
-
-            var days = list.Where(r => r["DaysToConversion"] != DBNull.Value)
-                .Select(r => Convert.ToDouble(r["DaysToConversion"])).ToList();
-
-            // An ExpandoObject is returned so AsDictList can cast each item to IDictionary<string,
-            // object?>; an anonymous type here would make that cast throw inside BuildDashboard
-            // and the export.
-            var metrics = new System.Dynamic.ExpandoObject();
-            var values = (IDictionary<string, object?>)metrics;
-            values["SalesRep"] = label ?? string.Empty;
-            // SortOrder 0 marks the "STORE AVERAGE" row and 1 a rep row; exports list "SortOrder"
-            // as a column to leave out, so the key name must stay as it is.
-            values["SortOrder"] = sortOrder;
-            values["TotalQuoteCount"] = total;
-            values["ConvertedQuoteCount"] = converted;
-            values["TotalQuoteValue"] = Math.Round(totalValue, 2);
-            values["ConvertedQuotesValue"] = Math.Round(convertedValue, 2);
-            values["AvgQuoteValue"] = total > 0 ? Math.Round(totalValue / total, 2) : 0m;
-            values["AvgConvertedValue"] = converted > 0 ? Math.Round(convertedValue / converted, 2) : 0m;
-            // Ratios are kept as fractions rounded to four places and the grids format them with
-            // P1; for example 12 converted of 40 quotes gives 0.3000, shown as 30.0%.
-            values["AvgGrossProfitPerc"] = totalValue != 0 ? Math.Round(totalGp / totalValue, 4) : 0m;
-            values["ConvertedQuoteGpPerc"] = convertedValue != 0 ? Math.Round(convertedGp / convertedValue, 4) : 0m;
-            values["TotalQuoteGpDol"] = Math.Round(totalGp, 2);
-            values["ConvertedQuoteGpDol"] = Math.Round(convertedGp, 2);
-            values["ConversionRate"] = total > 0 ? Math.Round((decimal)converted / total, 4) : 0m;
-            // Value conversion is converted dollars over all quoted dollars, so 2,500 converted
-            // out of 10,000 quoted gives 0.2500; a zero total yields 0 rather than dividing by
-            // zero, and a negative total is still divided.
-            values["ValueConverted"] = totalValue != 0 ? Math.Round(convertedValue / totalValue, 4) : 0m;
-            // Only rows with a DaysToConversion value are averaged, so unconverted quotes do not
-            // pull the average toward zero; 3, 4 and 8 days average 5. With no such rows the
-            // result is 0, which the grid template shows as "-" when the converted count is 0.
-            values["AvgDaysToConversion"] = days.Count > 0 ? (int)Math.Round(days.Average()) : 0;
-            return metrics;
-        }
 
         private static dynamic ComputeJobTypeMetrics(
             IEnumerable<DataRow> rows, string jobType, string label, int sortOrder)
         {
-            var metrics = ComputeSalesMetrics(rows, label, sortOrder);
+            var metrics = QuoteConversionRules.ComputeSalesMetrics(rows, label, sortOrder);
             var dict = (IDictionary<string, object?>)metrics;
             dict["JobType"] = jobType ?? string.Empty;
             return metrics;

@@ -597,7 +597,7 @@ namespace Boost.App.Reports
 
             try
             {
-                var filterExpression = BuildFilterExpression();
+                var filterExpression = RescheduledJobsRules.BuildFilterExpression(RescheduleThresholdTextBox.Text, SearchTextBox.Text);
 
                 if (string.IsNullOrEmpty(filterExpression))
                 {
@@ -627,26 +627,6 @@ namespace Boost.App.Reports
             }
         }
 
-        /// <summary>
-        ///     Builds the DataTable filter expression based on current filter values
-        /// </summary>
-        private string BuildFilterExpression()
-        {
-            var conditions = new List<string>();
-
-            // Reschedule threshold filter
-            if (int.TryParse(RescheduleThresholdTextBox.Text, out var threshold) && threshold > 0)
-                conditions.Add($"(StartReschedules >= {threshold} OR ComplReschedules >= {threshold})");
-
-            // Search filter
-            var searchText = SearchTextBox.Text.Trim();
-            if (!string.IsNullOrEmpty(searchText))
-                conditions.Add($"ZENLAVO_Order LIKE '%{searchText.Replace("'", "''")}%'");
-
-            // All conditions must hold. An empty list yields an empty string, which ApplyFilters
-            // treats as "no filter".
-            return string.Join(" AND ", conditions);
-        }
 
         #endregion
 

@@ -227,7 +227,7 @@ namespace Boost.App.Reports
 
             var periodText = _currentYtdMethod switch
             {
-                YtdCalculationMethod.FinancialYear => $"({GetFinancialYearStart(asOfDate, _fyStartMonth):dd/MM/yyyy} - Today)",
+                YtdCalculationMethod.FinancialYear => $"({SupplierSummaryRules.GetFinancialYearStart(asOfDate, _fyStartMonth):dd/MM/yyyy} - Today)",
                 YtdCalculationMethod.CalendarYear => $"(01/01/{asOfDate.Year} - Today)",
                 YtdCalculationMethod.Rolling12Months => $"({asOfDate.AddMonths(-12):dd/MM/yyyy} - Today)",
                 _ => ""
@@ -237,21 +237,6 @@ namespace Boost.App.Reports
                 YtdPeriodText.Text = periodText;
         }
 
-        /// <summary>
-        /// Calculates the start date of the financial year for a given date.
-        /// </summary>
-        /// <param name="date">The date to calculate FY start for.</param>
-        /// <param name="fyStartMonth">The FY start month (1-12).</param>
-        /// <returns>The start date of the financial year containing the given date.</returns>
-        private static DateTime GetFinancialYearStart(DateTime date, int fyStartMonth)
-        {
-            // Months before the start month belong to the financial year that began last calendar
-            // year. With a start month of 7, 15/03/2025 gives 01/07/2024 and 15/08/2025 gives
-            // 01/07/2025. fyStartMonth must be 1 to 12, or the DateTime constructor throws.
-            if (date.Month < fyStartMonth)
-                return new DateTime(date.Year - 1, fyStartMonth, 1);
-            return new DateTime(date.Year, fyStartMonth, 1);
-        }
 
         /// <summary>
         /// Loads the FY start month from the database.
@@ -533,7 +518,7 @@ namespace Boost.App.Reports
 
                 // The expression is built from control values on the UI thread. Only the Select
                 // and the copy run on the thread pool.
-                var filterExpression = BuildFilterExpression(searchText, excludeInactive, dateText, dateDefaultDisplay, dateVar, dateDefaultVar);
+                var filterExpression = SupplierSummaryRules.BuildFilterExpression(searchText, excludeInactive, dateText, dateDefaultDisplay, dateVar, dateDefaultVar);
                 // The short delay lets the overlay and wait cursor render before the work starts.
                 await Task.Delay(FilterDelayMs);
 
@@ -581,57 +566,6 @@ namespace Boost.App.Reports
             }
         }
 
-        private static string BuildFilterExpression(string searchText, bool excludeInactive,
-            string dateText, string dateDefaultDisplay,
-            string dateVar, string dateDefaultVar)
-        {
-            var expressions = new List<string>();
-
-            if (!string.IsNullOrEmpty(searchText))
-            {
-                // Single quotes are doubled for DataTable expression syntax. LIKE wildcards such
-                // as * or % in the user's text are not escaped.
-                var escapedSearchText = searchText.Replace("'", "''");
-                var searchColumns = new[] { "Supplier", "PayTo", "Contact", "PayToContact", "Email", "RemitEmail", "SalesRepEmail" };
-                // The same text is matched as a substring in any of the seven contact columns,
-                // combined with OR and wrapped in parentheses so the later AND conditions bind
-                // correctly.
-                var conditions = searchColumns.Select(column => $"{column} LIKE '%{escapedSearchText}%'");
-                expressions.Add($"({string.Join(" OR ", conditions)})");
-            }
-
-            if (excludeInactive)
-            {
-                // The status must equal 'ACTIVE' exactly, case-sensitively by default DataTable
-                // rules.
-                expressions.Add("Status = 'ACTIVE'");
-            }
-
-            // An empty or placeholder date skips the date condition but keeps the search and
-            // status conditions.
-            if (string.IsNullOrEmpty(dateText) || dateText == dateDefaultDisplay)
-                return string.Join(" AND ", expressions);
-
-            try
-            {
-                if (!string.IsNullOrEmpty(dateVar) && dateVar != dateDefaultVar &&
-                    DateTime.TryParseExact(dateVar, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateValue))
-                {
-                    // DataTable #date# literals are read as month/day/year. 05/03/2025 entered by
-                    // the user (DateVar "20250305") becomes #03/05/2025#.
-                    var dateString = dateValue.ToString("MM/dd/yyyy");
-                    // Suppliers whose LastInvDate is on or after the date are kept. Rows with a
-                    // null LastInvDate fail the comparison and are excluded.
-                    expressions.Add($"LastInvDate >= #{dateString}#");
-                }
-            }
-            catch
-            {
-                // Invalid date
-            }
-
-            return string.Join(" AND ", expressions);
-        }
 
         #endregion
 
@@ -1062,7 +996,7 @@ namespace Boost.App.Reports
             // what SuppAcc_Execute is given, so the export matches the screen.
             var (periodStartDate, description) = _currentYtdMethod switch
             {
-                YtdCalculationMethod.FinancialYear => (GetFinancialYearStart(asOfDate, _fyStartMonth), "Financial Year"),
+                YtdCalculationMethod.FinancialYear => (SupplierSummaryRules.GetFinancialYearStart(asOfDate, _fyStartMonth), "Financial Year"),
                 YtdCalculationMethod.CalendarYear => (new DateTime(asOfDate.Year, 1, 1), "Calendar Year"),
                 YtdCalculationMethod.Rolling12Months => (asOfDate.AddMonths(-12), "Rolling 12 Months"),
                 _ => (asOfDate, "Unknown")
