@@ -16,7 +16,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Diagnostics.Eventing.Reader;
 using Boost.App.Reports.EnterpriseManager;
 using Boost.App.UI.Controls;
-using Boost.Deployment.Apps;
 using ClosedXML.Excel;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -208,85 +208,7 @@ public partial class EmUserDirectoryDialog : BrandWindow
                 return;
             }
 
-            // The set includes unsaved rows already in the grid and matches case-insensitively, as
-            // ValidateItems does, so an import cannot create a duplicate that validation would
-            // later reject.
-            var existingUsers = new HashSet<string>(_items.Select(i => i.User.Trim()), StringComparer.OrdinalIgnoreCase);
-            var added = 0;
-            var skipped = 0;
-            var errors = new System.Text.StringBuilder();
-
-            // Starting at 1 skips the header line whatever its text. Reported row numbers are file
-            // line numbers: i = 1 is reported as "Row 2".
-            for (var i = 1; i < lines.Length; i++)
-            {
-                // Blank lines are skipped without counting as either added or skipped.
-                var line = lines[i].Trim();
-                if (string.IsNullOrEmpty(line)) continue;
-
-                var parts = Boost.App.Core.Services.CsvLineParser.Parse(line);
-                // Missing trailing columns become empty strings, so a line with only a user value
-                // still imports.
-                var rowUser = parts.Count > 0 ? parts[0].Trim() : "";
-                var rowName = parts.Count > 1 ? parts[1].Trim() : "";
-                var rowBrarelioTitle = parts.Count > 2 ? parts[2].Trim() : "";
-                var rowZenlavoTitle = parts.Count > 3 ? parts[3].Trim() : "";
-                var rowCostCentre = parts.Count > 4 ? parts[4].Trim() : "";
-                var rowNotes = parts.Count > 5 ? parts[5].Trim() : "";
-
-                if (string.IsNullOrWhiteSpace(rowUser))
-                {
-                    errors.AppendLine($"Row {i + 1}: user is required, skipped.");
-                    skipped++;
-                    continue;
-                }
-
-                // These limits match the ones in ValidateItems, so an imported row that passes
-                // here also passes at save time.
-                if (rowUser.Length > 200 || rowName.Length > 200)
-                {
-                    errors.AppendLine($"Row {i + 1}: user or Name exceeds 200 characters, skipped.");
-                    skipped++;
-                    continue;
-                }
-
-                if (rowBrarelioTitle.Length > 100 || rowZenlavoTitle.Length > 100 || rowCostCentre.Length > 100)
-                {
-                    errors.AppendLine($"Row {i + 1}: a title/cost centre exceeds 100 characters, skipped.");
-                    skipped++;
-                    continue;
-                }
-
-                if (rowNotes.Length > 500)
-                {
-                    errors.AppendLine($"Row {i + 1}: Notes exceeds 500 characters, skipped.");
-                    skipped++;
-                    continue;
-                }
-
-                // The first occurrence wins. Later rows with the same user, in the grid or earlier
-                // in the file, are skipped.
-                if (existingUsers.Contains(rowUser))
-                {
-                    errors.AppendLine($"Row {i + 1}: Duplicate user '{rowUser}', skipped.");
-                    skipped++;
-                    continue;
-                }
-
-                _items.Add(new EmUserDirectoryEditItem
-                {
-                    IsNew = true,
-                    User = rowUser,
-                    Name = rowName,
-                    BRARELIOJobTitle = rowBrarelioTitle,
-                    ZENLAVOTitle = rowZenlavoTitle,
-                    CostCentre = rowCostCentre,
-                    Notes = rowNotes
-                });
-                // The user is added to the set so that repeats later in the same file are caught.
-                existingUsers.Add(rowUser);
-                added++;
-            }
+            var (added, skipped, errors) = EmUserDirectoryCsvImport.Import(lines, _items);
 
             var message = $"Import complete: {added} user(s) added, {skipped} skipped.";
             if (errors.Length > 0)
@@ -525,4 +447,97 @@ public class EmUserDirectoryEditItem : INotifyPropertyChanged
 
     private void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+}
+
+/// <summary>
+/// The CSV import rules of the user directory: one row per line after the header (user, name,
+/// BRARELIO job title, ZENLAVO title, cost centre, notes), each checked as ValidateItems checks it.
+/// </summary>
+internal static class EmUserDirectoryCsvImport
+{
+    /// <summary>Adds the valid rows of <paramref name="lines"/> to <paramref name="items"/>; the skipped rows are named in Errors.</summary>
+    internal static (int Added, int Skipped, string Errors) Import(string[] lines, ICollection<EmUserDirectoryEditItem> items)
+    {
+        // The set includes unsaved rows already in the grid and matches case-insensitively, as
+        // ValidateItems does, so an import cannot create a duplicate that validation would
+        // later reject.
+        var existingUsers = new HashSet<string>(items.Select(i => i.User.Trim()), StringComparer.OrdinalIgnoreCase);
+        var added = 0;
+        var skipped = 0;
+        var errors = new System.Text.StringBuilder();
+
+        // Starting at 1 skips the header line whatever its text. Reported row numbers are file
+        // line numbers: i = 1 is reported as "Row 2".
+        for (var i = 1; i < lines.Length; i++)
+        {
+            // Blank lines are skipped without counting as either added or skipped.
+            var line = lines[i].Trim();
+            if (string.IsNullOrEmpty(line)) continue;
+
+            var parts = Boost.App.Core.Services.CsvLineParser.Parse(line);
+            // Missing trailing columns become empty strings, so a line with only a user value
+            // still imports.
+            var rowUser = parts.Count > 0 ? parts[0].Trim() : "";
+            var rowName = parts.Count > 1 ? parts[1].Trim() : "";
+            var rowBrarelioTitle = parts.Count > 2 ? parts[2].Trim() : "";
+            var rowZenlavoTitle = parts.Count > 3 ? parts[3].Trim() : "";
+            var rowCostCentre = parts.Count > 4 ? parts[4].Trim() : "";
+            var rowNotes = parts.Count > 5 ? parts[5].Trim() : "";
+
+            if (string.IsNullOrWhiteSpace(rowUser))
+            {
+                errors.AppendLine($"Row {i + 1}: user is required, skipped.");
+                skipped++;
+                continue;
+            }
+
+            // These limits match the ones in ValidateItems, so an imported row that passes
+            // here also passes at save time.
+            if (rowUser.Length > 200 || rowName.Length > 200)
+            {
+                errors.AppendLine($"Row {i + 1}: user or Name exceeds 200 characters, skipped.");
+                skipped++;
+                continue;
+            }
+
+            if (rowBrarelioTitle.Length > 100 || rowZenlavoTitle.Length > 100 || rowCostCentre.Length > 100)
+            {
+                errors.AppendLine($"Row {i + 1}: a title/cost centre exceeds 100 characters, skipped.");
+                skipped++;
+                continue;
+            }
+
+            if (rowNotes.Length > 500)
+            {
+                errors.AppendLine($"Row {i + 1}: Notes exceeds 500 characters, skipped.");
+                skipped++;
+                continue;
+            }
+
+            // The first occurrence wins. Later rows with the same user, in the grid or earlier
+            // in the file, are skipped.
+            if (existingUsers.Contains(rowUser))
+            {
+                errors.AppendLine($"Row {i + 1}: Duplicate user '{rowUser}', skipped.");
+                skipped++;
+                continue;
+            }
+
+            items.Add(new EmUserDirectoryEditItem
+            {
+                IsNew = true,
+                User = rowUser,
+                Name = rowName,
+                BRARELIOJobTitle = rowBrarelioTitle,
+                ZENLAVOTitle = rowZenlavoTitle,
+                CostCentre = rowCostCentre,
+                Notes = rowNotes
+            });
+            // The user is added to the set so that repeats later in the same file are caught.
+            existingUsers.Add(rowUser);
+            added++;
+        }
+
+        return (added, skipped, errors.ToString());
+    }
 }

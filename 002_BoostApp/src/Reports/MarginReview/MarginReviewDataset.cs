@@ -92,7 +92,7 @@ public sealed class MarginReviewDataset
         // How many of a group's own orders the date range actually covers, so a
         // group that is only partly in the report can be flagged.
         var membersInRange = members.AsEnumerable()
-            .Where(o => !IsSharedInvoice(o))
+            .Where(o => !IsSharedInvoice(o) && o.Field<int?>("GroupHeadSeqNum") is not null)
             .GroupBy(o => o.Field<int>("GroupHeadSeqNum"))
             .ToDictionary(g => g.Key, g => (InRange: g.Count(o => o.Field<bool>("DeliveredInRange")), Total: g.Count()));
 
@@ -217,7 +217,8 @@ public sealed class MarginReviewDataset
 
     /// <summary>Every billing group's totals over the given orders, excluded ones left out.</summary>
     private static Dictionary<int, GroupTotals> Totals(IEnumerable<DataRow> orders) =>
-        orders.Where(o => !o.Field<bool>("Excluded"))
+        // An order without a billing group belongs to none of them.
+        orders.Where(o => !o.Field<bool>("Excluded") && o.Field<int?>("GroupHeadSeqNum") is not null)
             .GroupBy(o => o.Field<int>("GroupHeadSeqNum"))
             .ToDictionary(g => g.Key, g => new GroupTotals(
                 Count: g.Count(),
@@ -401,8 +402,8 @@ public sealed class MarginReviewDataset
         // an invoice number.
         var netted = TotalsOf(orderList.Where(o => !IsSharedInvoice(o)).ToList());
         // The group number is read from the order asked for; every order of the group is expected
-        // to carry the same one.
-        var bgNumber = any.Field<string>("BillingGroup")!.Trim();
+        // to carry the same one, and an order without a group has none.
+        var bgNumber = any.Field<string>("BillingGroup")?.Trim() ?? string.Empty;
         const string SummarySeparator = "   |   ";
         var label = $"{bgNumber}{SummarySeparator}{orderList.Count:N0} {(orderList.Count == 1 ? "order" : "orders")}, "
             + $"{orders.Count:N0} in this report{SummarySeparator}"

@@ -289,8 +289,8 @@ namespace Boost.App.Reports.MonthEndInventoryBalance
             // A null format falls back to the lookup sets. A column in none of them becomes Text,
             // which makes it non-numeric even when it is passed through T.
             var resolved = format ?? (
-                CurrencyColumns.Contains(column) ? MeibrFormat.Currency :
-                QuantityColumns.Contains(column) ? MeibrFormat.Quantity :
+                CurrencyColumns.Contains(column) ? MeibrFormat.Currency2 :
+                QuantityColumns.Contains(column) ? MeibrFormat.Number2 :
                 DateColumns.Contains(column) ? MeibrFormat.Date : MeibrFormat.Text);
 
             // The numeric flag follows only from the resolved format. A column given
@@ -298,7 +298,7 @@ namespace Boost.App.Reports.MonthEndInventoryBalance
             return new(column, header, resolved,
                 visible,
                 totaled,
-                resolved is MeibrFormat.Quantity or MeibrFormat.Currency or MeibrFormat.Currency3,
+                resolved is MeibrFormat.Number2 or MeibrFormat.Currency2 or MeibrFormat.Currency3,
                 CenteredColumns.Contains(column));
         }
 

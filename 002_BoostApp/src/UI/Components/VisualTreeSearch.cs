@@ -9,7 +9,7 @@ namespace Boost.App.UI.Components
     /// </summary>
     public static class VisualTreeSearch
     {
-        public static T? FindAncestor<T>(DependencyObject? source) where T : DependencyObject
+        public static T? FindAncestor<T>(this DependencyObject? source) where T : DependencyObject
         {
             // Stops at the first element of type T, which may be source itself. Returns null when
             // no ancestor matches.
