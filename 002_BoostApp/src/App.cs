@@ -858,7 +858,7 @@ public partial class App : Application
             return new InventoryMaintenanceRunner(
                 sp.GetRequiredService<IInventoryMaintenanceService>(),
                 sp.GetRequiredService<IStocktakeCloudApiClient>(),
-                operatorResolver: () =>
+                boostUser: () =>
                 {
                     UserInfo? user = auth.CurrentUser;
                     // A blank or whitespace full name falls back to the e-mail; with no signed-in

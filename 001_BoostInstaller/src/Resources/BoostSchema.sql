@@ -6,7 +6,7 @@ IF OBJECT_ID(N'dbo.BoostOptions', N'U') IS NULL
 CREATE TABLE [dbo].[BoostOptions] (
     [SeqNum]    INT IDENTITY(1,1) NOT NULL,
     [Parameter] VARCHAR(50) NOT NULL,
-    [Value]     VARCHAR(64) NOT NULL,
+    [Value]     VARCHAR(MAX) NOT NULL,
     CONSTRAINT [PK_BoostOptions] PRIMARY KEY CLUSTERED ([SeqNum])
 );
 GO

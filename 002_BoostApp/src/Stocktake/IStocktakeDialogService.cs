@@ -1,4 +1,3 @@
-using Boost.App.Core.Entities;
 
 namespace Boost.App.Stocktake;
 

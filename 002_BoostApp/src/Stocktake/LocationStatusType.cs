@@ -10,6 +10,9 @@ namespace Boost.App.Stocktake
         Completed,
         CompletedWithVariance,
         RecountRequired,
-        RequiresAdmin
+        RequiresAdmin,
+        CompletedWithNotes,
+        PendingAdmin,
+        PendingApproval
     }
 }

@@ -3,11 +3,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
-using Boost.Api;
-using Boost.Logging;
-using Boost.Services;
-using Boost.Services.Interfaces;
-using Boost.Services.Logging;
 
 namespace Boost.App.Stocktake
 {
@@ -16,6 +11,15 @@ namespace Boost.App.Stocktake
     /// </summary>
     public class ResolutionData
     {
+        // The resolution codes the cloud stores (ResolutionLabels gives their display text).
+        public const string ResMove = "MOVE";
+        public const string ResHandledOnPrimary = "HANDLED-ON-PRIMARY";
+        public const string ResMoveQtyAdjustment = "MOVE-QTY";
+        public const string ResQtyAdjustment = "QTY-ADJ";
+        public const string ResWriteOff = "WRITE-OFF";
+        public const string ResFoundInventoryAddNewRecord = "FOUND-ADD-NEW-RECORD";
+        public const string ResMiscAdjust = "MANUAL";
+
         /// <summary>
         /// Identifier for the resolution. Compound key: one per (ItemId, VarianceType).
         /// </summary>
@@ -72,6 +76,11 @@ namespace Boost.App.Stocktake
         /// Identifier of the paired resolution, if any.
         /// </summary>
         public string? PairedResolutionId { get; set; }
+
+        /// <summary>
+        /// Identifier of the resolution that carries this row's quantity adjustment, if any.
+        /// </summary>
+        public string? AdjustResolutionTransId { get; set; }
 
         /// <summary>
         /// Unit cost of the item before update.

@@ -2,9 +2,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows;
-using Boost.Api;
-using Boost.Services;
-using Boost.Services.Interfaces;
 
 namespace Boost.App.Stocktake
 {

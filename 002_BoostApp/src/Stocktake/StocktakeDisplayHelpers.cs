@@ -16,6 +16,9 @@ public static class LocationStatusMapper
         ["completed_with_variance"] = LocationStatusType.CompletedWithVariance,
         ["recount_required"] = LocationStatusType.RecountRequired,
         ["requires_admin"] = LocationStatusType.RequiresAdmin,
+        ["completed_with_notes"] = LocationStatusType.CompletedWithNotes,
+        ["pending_admin"] = LocationStatusType.PendingAdmin,
+        ["pending_approval"] = LocationStatusType.PendingApproval,
     };
 
     private static readonly Dictionary<LocationStatusType, string> EnumToDisplay = new()
@@ -26,6 +29,9 @@ public static class LocationStatusMapper
         [LocationStatusType.CompletedWithVariance] = "Completed (Variance)",
         [LocationStatusType.RecountRequired] = "Recount Required",
         [LocationStatusType.RequiresAdmin] = "Needs Review",
+        [LocationStatusType.CompletedWithNotes] = "Completed (Notes)",
+        [LocationStatusType.PendingAdmin] = "Pending Admin",
+        [LocationStatusType.PendingApproval] = "Pending Approval",
     };
 
     /// <summary>

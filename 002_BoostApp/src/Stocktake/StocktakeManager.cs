@@ -311,7 +311,7 @@ namespace Boost.App.Stocktake
         {
             return _cloudApiClient.AddItemNoteAsync(itemId, note);
         }
-        public async System.Threading.Tasks.Task<(bool Success, AdminCountResponse? Data, string Message)>
+        public async System.Threading.Tasks.Task<(bool success, AdminCountResponse? result, string? error)>
             SubmitAdminCountAsync(string sessionId, string itemId, decimal qty)
         {
             AdminCountRequest request = new AdminCountRequest
@@ -333,7 +333,7 @@ namespace Boost.App.Stocktake
         {
             return _cloudApiClient.CompleteReviewAsync(sessionId);
         }
-        public async System.Threading.Tasks.Task<(bool Success, RecountFlagResponse? Data, string Message)>
+        public async System.Threading.Tasks.Task<(bool success, RecountFlagResponse? result, string? error)>
             FlagItemsForRecountAsync(string sessionId, System.Collections.Generic.List<string> itemIds)
         {
             ApiResponse<RecountFlagResponse?> response =
@@ -697,7 +697,7 @@ namespace Boost.App.Stocktake
                 Boost.App.Stocktake.Services.SessionDataResult<LocationAssignmentEntry>.Ok(response.Assignments ??
                     new System.Collections.Generic.List<LocationAssignmentEntry>());
         }
-        public async System.Threading.Tasks.Task<(bool Success, AssignLocationsResult? Data, string Message
+        public async System.Threading.Tasks.Task<(bool ok, AssignLocationsResult? result, string? error
             )> AssignLocationsToUserAsync(
             string sessionId, int userId, System.Collections.Generic.List<string> locations)
         {
@@ -707,7 +707,7 @@ namespace Boost.App.Stocktake
                 await _cloudApiClient.AssignLocationsAsync(sessionId, request);
             return (response.Success, response.Data, response.Message);
         }
-        public async System.Threading.Tasks.Task<(bool Success, string Message)> UnassignLocationsAsync(
+        public async System.Threading.Tasks.Task<(bool ok, string? error)> UnassignLocationsAsync(
             string sessionId, System.Collections.Generic.List<string> locations)
         {
             UnassignLocationsRequest request = new UnassignLocationsRequest { Locations = locations };

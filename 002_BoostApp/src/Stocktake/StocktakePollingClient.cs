@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Configuration;
-using Boost.App.Core.Entities;
 
 namespace Boost.App.Stocktake;
 

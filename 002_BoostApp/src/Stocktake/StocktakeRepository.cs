@@ -1,7 +1,6 @@
 using Boost.App.Core.Data;
 using Boost.App.Core.Interfaces;
 using Microsoft.EntityFrameworkCore;
-using Boost.App.Core.Entities;
 
 namespace Boost.App.Stocktake;
 

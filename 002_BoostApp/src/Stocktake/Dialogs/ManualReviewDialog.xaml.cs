@@ -26,7 +26,7 @@ public partial class ManualReviewDialog
 
   private void ActionButton_Click(object sender, RoutedEventArgs e)
   {
-    Outcome = _alreadyReviewed ? ManualReviewOutcome.UndoReview : ManualReviewOutcome.Review;
+    Outcome = _alreadyReviewed ? ManualReviewOutcome.UndoReview : ManualReviewOutcome.MarkReviewed;
     Close();
   }
 

@@ -13,7 +13,6 @@ using Boost.App.Core.Logging;
 using Boost.App.Core.Models;
 using Boost.App.Core.Services;
 using Boost.App.Stocktake.Api;
-using Boost.App.Stocktake.Controls;
 using Boost.App.UI.Components;
 using Boost.App.UI.Windows;
 
@@ -69,7 +68,7 @@ public partial class ResolutionConfigDialog : BrandWindow
 
 		// The saved found configuration is used only when entering in Found mode. The adjustment
 		// entry ignores it.
-		_savedFound = entryMode == ResolutionDialogEntryMode.Found ? resolution.ResolutionConfig?.FoundInventory : null;
+		_savedFound = entryMode == ResolutionDialogEntryMode.FoundInventory ? resolution.ResolutionConfig?.FoundInventory : null;
 		_machine = new ResolutionDialogStateMachine(
 			entryMode,
 			resolution.PriceListSeqNum,
@@ -466,7 +465,7 @@ public partial class ResolutionConfigDialog : BrandWindow
 			_machine.DropSavedProduct();
 			UpdateRoutingMessage();
 			RenderStep();
-			StocktakeDialogs.Show(_machine.SavedProductUnusableMessage(stillExists: false), "Product Lookup Failed", BoostMessageBoxType.Warning, BoostMessageBoxButtons.OK, null);
+			StocktakeDialogs.Show(_machine.SavedProductUnusableMessage(colorProblem: false), "Product Lookup Failed", BoostMessageBoxType.Warning, BoostMessageBoxButtons.OK, null);
 			return false;
 		}
 
@@ -485,7 +484,7 @@ public partial class ResolutionConfigDialog : BrandWindow
 			_machine.DropSavedProduct();
 			UpdateRoutingMessage();
 			RenderStep();
-			StocktakeDialogs.Show(_machine.SavedProductUnusableMessage(stillExists: true), "Product Lookup Failed", BoostMessageBoxType.Warning, BoostMessageBoxButtons.OK, null);
+			StocktakeDialogs.Show(_machine.SavedProductUnusableMessage(colorProblem: true), "Product Lookup Failed", BoostMessageBoxType.Warning, BoostMessageBoxButtons.OK, null);
 			return false;
 		}
 
@@ -666,7 +665,7 @@ public partial class ResolutionConfigDialog : BrandWindow
 			// Start from the saved configuration only when both the product and the colour match
 			// the key exactly. A null saved colour matches only a form keyed with no colour.
 			if (_savedFound is not null
-				&& _savedFound.PriceListSeqNum == productColorKey.SeqNum
+				&& _savedFound.PriceListSeqNum == productColorKey.Item1
 				&& _savedFound.ColorSeqNum == productColorKey.Item2)
 			{
 				// The saved configuration belongs to this exact product and color - start from it.

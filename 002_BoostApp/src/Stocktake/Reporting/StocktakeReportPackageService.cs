@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Net.Http.Headers;
 using ClosedXML.Excel;
+using System.IO;
 using Boost.App.Core.Logging;
 using Boost.App.Core.Services;
 
@@ -72,7 +73,7 @@ public class StocktakeReportPackageService(
         try
         {
             var itemsResponse = await _cloudApi.GetSessionItemsAsync(session.SessionId);
-            var resolutionsResponse = await _cloudApi.GetResolutionsAsync(session.SessionId, isCommitted: true, isAborted: session.AbortedAt.HasValue);
+            var resolutionsResponse = await _cloudApi.GetResolutionsAsync(session.SessionId, showSubmitted: true, includeNotProcessed: session.AbortedAt.HasValue);
             var skippedResponse = await _cloudApi.GetSkippedItemsAsync(session.SessionId);
 
             // Items and resolutions are required; skipped items are optional and fall back to an
@@ -89,7 +90,7 @@ public class StocktakeReportPackageService(
             var photos = await LoadReportPhotosAsync(session.SessionId);
             Dictionary<string, List<EvidencePhoto>> photosByItem;
             int failedDownloads;
-            if (photos.Status == ReportPackagePhotosStatus.Available)
+            if (photos.Status == ReportPackagePhotosStatus.Loaded)
             {
                 (photosByItem, failedDownloads) = await DownloadEvidencePhotosAsync(photos.Photos);
             }
@@ -350,6 +351,7 @@ public class StocktakeReportPackageService(
             GrossCost = i.GrossCost ?? 0,
             GrossValue = i.GrossValue ?? 0,
             InventorySeqNum = i.InventorySeqNum ?? 0,
+            IsFoundLine = false,
         };
 
     /// <summary>

@@ -31,7 +31,7 @@ namespace Boost.App.Stocktake.Services
             IReadOnlyList<ResolutionRowViewModel> rows,
             IReadOnlyCollection<ResolutionRowViewModel> candidates,
             IResolutionInteraction interaction,
-            IProgress<(int Processed, int Total)>? progress)
+            IProgress<(int done, int total)> progress)
         {
             // Reference identity: the candidate set came from MarkProcessing snapshots,
             // which a reload can replace. The live row can share the snapshot's Data
@@ -141,7 +141,7 @@ namespace Boost.App.Stocktake.Services
                 StopErrorCode = stopErrorCode,
                 StopReason = stopErrorCode is null
                     ? null
-                    : StocktakeApiErrors.Describe(stopErrorCode),
+                    : StocktakeApiErrors.Describe(stopErrorCode, null, null),
                 Failures = failures,
                 SupersededItemIds = supersededItemIds,
                 SkippedCount = skippedCount

@@ -10,7 +10,7 @@ namespace Boost.App.Tools.InventoryMaintenance
     {
         void ShowBlocked(string reason);
 
-        Task<GrantResult> RequestGrantAsync(MaintenancePermissions current);
+        Task<GrantResult?> RequestGrantAsync(MaintenancePermissions current);
 
         /// <summary>
         /// The recheck delegate lets the dialog fetch other sessions again before the user
@@ -39,7 +39,7 @@ namespace Boost.App.Tools.InventoryMaintenance
 
     public enum MaintenanceRunStatus
     {
-        Running,
+        InProgress,
         Applied,
         Failed,
         Unknown

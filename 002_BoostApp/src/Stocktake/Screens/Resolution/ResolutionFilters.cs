@@ -8,7 +8,7 @@ public static class ResolutionFilters
     /// Decides the section a row is listed under, from variance type alone, so changing the
     /// selected resolution never moves a row between sections.
     /// </summary>
-    public static ResolutionClassGroup GroupFor(Boost.App.Stocktake.Model.ResolutionData data, System.Func<string, Boost.App.Stocktake.Model.ResolutionData?> findById)
+    public static ResolutionClassGroup GroupFor(ResolutionData data, System.Func<string, ResolutionData?> findById)
     {
         var vt = data.VarianceType ?? string.Empty;
         // A MOVE-DEST row belongs with its source: if the paired row is MOVE-QTY-SRC it joins the

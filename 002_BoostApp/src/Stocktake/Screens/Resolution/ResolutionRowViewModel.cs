@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Boost.App.Stocktake.Model;
 
 namespace Boost.App.Stocktake.Screens.Resolution;
 
@@ -33,7 +32,7 @@ public class ResolutionRowViewModel : INotifyPropertyChanged
         ResolutionData.ResMiscAdjust
     };
 
-    public ResolutionRowViewModel(Boost.App.Stocktake.Model.ResolutionData data)
+    public ResolutionRowViewModel(ResolutionData data)
     {
         Data = data;
         OriginalSystemComment = data.SystemComment ?? string.Empty;

@@ -33,4 +33,7 @@ namespace Boost.App.Stocktake.Screens.Settings
         /// </summary>
         Task<AdjustmentTypesResult> GetQuantityAdjustmentTypesAsync();
     }
+
+    /// <summary>The organisation's quantity adjustment types, or null with the reason they could not be loaded.</summary>
+    public sealed record AdjustmentTypesResult(IReadOnlyList<Boost.App.Core.Models.AdjustmentTypeInfo>? Types, string? UnavailableReason);
 }
