@@ -154,7 +154,7 @@ public sealed partial class SettingsScreenViewModel : ScreenViewModelBase
 			QtyReductionAdjTypeSeqNum = QtyReductionType.SeqNum,
 			WriteOffAdjTypeSeqNum = WriteOffType.SeqNum,
 			AdjustmentDateRule = ResolutionDefaults.FormatDateRule(
-				UseEndOfPreviousMonth ? AdjustmentDateRule.EndOfPreviousMonth : AdjustmentDateRule.DateOfStocktake),
+				UseEndOfPreviousMonth ? AdjustmentDateRule.EndOfPreviousMonth : AdjustmentDateRule.CurrentDate),
 		};
 	}
 
