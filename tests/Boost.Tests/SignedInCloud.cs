@@ -13,7 +13,7 @@ public static class SignedInCloud
     public static async Task<AuthenticationService> AuthAsync()
     {
         var login = new FakeHttpHandler(HttpStatusCode.OK,
-            """{"success":true,"token":"t","sessionId":1,"user":{"id":4,"fullName":"Ann Lee","email":"ann@example.com"},"organization":{"id":2}}""");
+            """{"success":true,"token":"t","sessionId":1,"user":{"id":4,"fullName":"Ann Lee","email":"ann@example.com"},"organization":{"id":2},"additionalInfo":{"hasZenlavoApi":true}}""");
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["AuthSettings:ApiBaseUrl"] = ApiBaseUrl }).Build();
         var auth = new AuthenticationService(new HttpClient(login), configuration, Path.Combine(Path.GetTempPath(), "boost-tests-" + Guid.NewGuid() + ".json"));
         await auth.LoginAsync("ann@example.com", "pw");

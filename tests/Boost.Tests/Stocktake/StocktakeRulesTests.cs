@@ -146,4 +146,19 @@ public class StocktakeRulesTests
         Assert.Equal((20m, 16m, -4m, 1), (comparison.Totals.StartOnHand, comparison.Totals.EndOnHand, comparison.Totals.OnHandDelta, comparison.Totals.LineCountDelta));
         Assert.Equal((1, 1, 1, 1), (comparison.Totals.ItemsChanged, comparison.Totals.ItemsAdded, comparison.Totals.ItemsWrittenOff, comparison.Totals.ItemsMoved));
     }
+
+    [Fact]
+    public void ReportPackage_InventoryWorkbookSheets()
+    {
+        using var temp = new TempDir();
+        var path = System.IO.Path.Combine(temp.Path, "inventory.xlsx");
+        InventoryRow[] starting = [Row("1", 10m)];
+        InventoryRow[] ending = [Row("1", 8m)];
+        StocktakeReportPackageService.WriteInventoryWorkbook(path, "March", new DateTime(2026, 3, 31), starting, ending, [],
+            StocktakeComparisonBuilder.Build(starting, ending, []), []);
+
+        using var workbook = new ClosedXML.Excel.XLWorkbook(path);
+        Assert.Equal(["Starting", "Skipped", "Ending", "Comparison-Changes", "Package Check", "Comparison-Totals"], workbook.Worksheets.Select(w => w.Name));
+        Assert.Contains(workbook.Worksheet("Ending").CellsUsed(), c => c.GetString() == "R1");
+    }
 }
