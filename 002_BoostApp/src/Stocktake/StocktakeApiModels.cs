@@ -34,6 +34,9 @@ public class LocationAssignmentEntry
 /// <summary>The session's ZENLAVO photo attachments as the session list reports them.</summary>
 public class ZenlavoAttachmentSummary
 {
+    /// <summary>True once the server has planned the attachments.</summary>
+    public bool Planned { get; set; }
+
     public int Total { get; set; }
     public int Posted { get; set; }
     public int Failed { get; set; }
@@ -46,10 +49,26 @@ public class ZenlavoAttachmentStatus : ZenlavoAttachmentSummary
     /// <summary>False when the session has nothing to attach (or attaching is off).</summary>
     public bool Eligible { get; set; }
 
-    /// <summary>True once the server has planned the attachments.</summary>
-    public bool Planned { get; set; }
-
     public int Remaining { get; set; }
+
+    /// <summary>The issues worth showing (the service may cap the list); IssueCount is the full total.</summary>
+    public List<ZenlavoAttachmentIssue> Issues { get; set; } = new();
+    public int IssueCount { get; set; }
+}
+
+/// <summary>One attachment the service could not post, or will post again.</summary>
+public class ZenlavoAttachmentIssue
+{
+    public string? ProdCode { get; set; }
+    public string? RollItemNum { get; set; }
+    public string? Location { get; set; }
+    public string? Description { get; set; }
+    public string? Message { get; set; }
+    public string? Status { get; set; }
+
+    /// <summary>Null when the service does not say; the screen then treats a failed issue as retryable.</summary>
+    public bool? Retryable { get; set; }
+    public bool WillRetry { get; set; }
 }
 
 /// <summary>The quantity adjustment a resolution carries.</summary>
@@ -104,8 +123,10 @@ public class ResolutionLockRequest
 /// <summary>Who holds the resolution lock, as a 409 reply names them.</summary>
 public class ResolutionLockConflictData
 {
+    public long? LockedByUserId { get; set; }
     public string LockedByUserName { get; set; } = string.Empty;
     public string MachineName { get; set; } = string.Empty;
+    public DateTime? ExpiresAt { get; set; }
 }
 
 /// <summary>An item the server did not flag for a recount, and why.</summary>

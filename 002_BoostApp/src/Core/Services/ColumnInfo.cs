@@ -12,7 +12,7 @@ namespace Boost.App.Core.Services;
 /// </remarks>
 public record ColumnInfo(
     string Header,
-    string BindingPath,
-    string StringFormat,
-    Func<object, string> Resolver,
+    string? BindingPath = null,
+    string? StringFormat = null,
+    Func<object, string>? Resolver = null,
     IValueConverter? Converter = null);

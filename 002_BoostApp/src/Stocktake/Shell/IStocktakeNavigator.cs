@@ -21,7 +21,7 @@ namespace Boost.App.Stocktake.Shell
         /// <summary>
         /// When isCopy is true, the session is opened as a template for a new copy.
         /// </summary>
-        void ShowSetup(CloudStocktakeSession draftOrTemplate, bool isCopy);
+        void ShowSetup(CloudStocktakeSession? draftOrTemplate, bool copy);
         void ShowCounting();
         void ShowResolution(bool reviewJustCompleted = false);
         void ShowCompleted(CompletionPipelineResult result, CloudStocktakeSession session);

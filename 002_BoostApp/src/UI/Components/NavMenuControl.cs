@@ -357,7 +357,7 @@ namespace Boost.App.UI.Components
             if (Window.GetWindow(this) is MainWindowContainer container
                 && container.MainContent.Content != null)
             {
-                container.NavigateBack(saveCurrent: false);
+                container.NavigateBack(skipConfirmation: false);
             }
         }
 

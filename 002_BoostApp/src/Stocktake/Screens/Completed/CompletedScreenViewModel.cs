@@ -87,7 +87,7 @@ public sealed partial class CompletedScreenViewModel : ScreenViewModelBase
             var abortedEarly = session.AbortedAt.HasValue;
             Stages.Add(new PipelineStageViewModel(PushbackStageKey, "Sending corrected locations to ZENLAVO")
             {
-                State = abortedEarly ? PipelineStageState.Skipped : PipelineStageState.Waiting,
+                State = abortedEarly ? PipelineStageState.Skipped : PipelineStageState.Pending,
                 Detail = abortedEarly ? PushbackAbortedDetail : null
             });
         }
@@ -97,7 +97,7 @@ public sealed partial class CompletedScreenViewModel : ScreenViewModelBase
         // The aborted detail reuses the pushback text because both rows read the same on abort.
         Stages.Add(new PipelineStageViewModel(AttachmentsStageKey, "Posting attachments to ZENLAVO")
         {
-            State = aborted ? PipelineStageState.Skipped : PipelineStageState.Waiting,
+            State = aborted ? PipelineStageState.Skipped : PipelineStageState.Pending,
             Detail = aborted ? PushbackAbortedDetail : null
         });
 
@@ -336,7 +336,7 @@ public sealed partial class CompletedScreenViewModel : ScreenViewModelBase
         // pushback key when location enforcement hid that row.
         foreach (var stage in Stages.TakeWhile(s => !ReferenceEquals(s, current)))
         {
-            if (stage.State is PipelineStageState.Waiting or PipelineStageState.Running)
+            if (stage.State is PipelineStageState.Pending or PipelineStageState.Running)
             {
                 stage.State = PipelineStageState.Done;
             }

@@ -88,7 +88,7 @@ public sealed partial class ItemsViewModel : ObservableObject
 
         // Drop selections whose rows left the collection. Otherwise a bulk action after an
         // admin reset would carry stale ItemIds and the API would reject them.
-        store.Items.CollectionChanged += OnStoreItemsChanged;
+        ((System.Collections.Specialized.INotifyCollectionChanged)store.Items).CollectionChanged += OnStoreItemsChanged;
     }
 
     private void OnStoreItemsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)

@@ -2,7 +2,6 @@ namespace Boost.App.Stocktake.Screens.Counting;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Boost.App.Common;
 using Boost.App.Stocktake.Data;
 using Boost.App.UI.Components;
 using Boost.App.UI.Windows;
@@ -70,7 +69,7 @@ public sealed partial class LocationsViewModel : ObservableObject
 			listView.LiveFilteringProperties.Add(nameof(LocationRow.AssignedUsersDisplay));
 		}
 
-		store.Locations.CollectionChanged += OnStoreLocationsChanged;
+		((INotifyCollectionChanged)store.Locations).CollectionChanged += OnStoreLocationsChanged;
 
 		// Prune removed rows from the selection (the DataGrid updates it in place).
 		void OnStoreLocationsChanged(object? sender, NotifyCollectionChangedEventArgs e)

@@ -9,11 +9,10 @@ public sealed class LockRetryVisibilityConverter : IValueConverter
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
         // Any value that is not a ResolutionLockState hides the control. It is shown only in the
-        // Unavailable, Retrying and TimedOut states.
+        // states whose message offers Try Again: a failed check and a lost hold.
         var show = value is ResolutionLockState state &&
-                   (state == ResolutionLockState.Unavailable ||
-                    state == ResolutionLockState.Retrying ||
-                    state == ResolutionLockState.TimedOut);
+                   (state == ResolutionLockState.Error ||
+                    state == ResolutionLockState.Lost);
 
         return show ? Visibility.Visible : Visibility.Collapsed;
     }

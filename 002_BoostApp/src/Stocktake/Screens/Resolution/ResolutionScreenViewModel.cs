@@ -985,7 +985,7 @@ public sealed partial class ResolutionScreenViewModel : ScreenViewModelBase, IRe
                 _sessionId,
                 Rows.ToList(),
                 selectedReady,
-                dialogs: this,
+                interaction: this,
                 progress);
 
             foreach (ResolutionRowFailure failure in result.Failures)

@@ -51,17 +51,17 @@ public abstract partial class CheckCardViewModel : ObservableObject
     };
 
     /// <summary>
-    /// Clean and WasClean share one badge colour, split only by whether the card has been reviewed.
+    /// Clean and NeedsAttention share one badge colour, split only by whether the card has been reviewed.
     /// </summary>
     public CheckBadgeKind BadgeKind => State switch
     {
         CheckCardState.Failed => CheckBadgeKind.Error,
         CheckCardState.NotRun or CheckCardState.Running or CheckCardState.Skipped => CheckBadgeKind.Neutral,
-        _ => IsReviewed ? CheckBadgeKind.Reviewed : CheckBadgeKind.Acknowledge
+        _ => IsReviewed ? CheckBadgeKind.Success : CheckBadgeKind.Warning
     };
 
     /// <summary>Whether Accept may be pressed now. Checks that don't let the user accept anything override this.</summary>
-    public virtual bool CanAccept => !IsBusy && State is CheckCardState.Clean or CheckCardState.WasClean;
+    public virtual bool CanAccept => !IsBusy && State is CheckCardState.Clean or CheckCardState.NeedsAttention;
 
     /// <summary>
     /// The toolkit generates AcceptCommand from this method; its enabled state is refreshed in
@@ -81,8 +81,8 @@ public abstract partial class CheckCardViewModel : ObservableObject
 
     protected void FinishRun(bool isClean)
     {
-        // WasClean is the not-clean outcome; it stays unreviewed until the user accepts it.
-        State = isClean ? CheckCardState.Clean : CheckCardState.WasClean;
+        // NeedsAttention is the not-clean outcome; it stays unreviewed until the user accepts it.
+        State = isClean ? CheckCardState.Clean : CheckCardState.NeedsAttention;
         // Only a clean result on an auto-reviewing card settles on its own; everything else waits
         // for Accept.
         if (isClean && AutoReviewWhenClean) IsReviewed = true;

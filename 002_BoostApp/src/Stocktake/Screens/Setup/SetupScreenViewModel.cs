@@ -173,7 +173,7 @@ public sealed partial class SetupScreenViewModel : ScreenViewModelBase
                 BlockedMessage = readiness.BlockedMessage;
                 // Only check failures and timeouts can succeed on a retry; the other blocked
                 // states need setup work first.
-                CanRetry = readiness.State is SetupReadinessState.CheckFailed or SetupReadinessState.Timeout;
+                CanRetry = readiness.State is SetupReadinessState.LoadFailed or SetupReadinessState.OrgSettingsUnavailable;
                 return;
             }
 
@@ -526,7 +526,7 @@ public sealed partial class SetupScreenViewModel : ScreenViewModelBase
             // item 0 is Complete, 1 Current, 2 NotStarted.
             RailItems[i].State = i < (int)CurrentStep ? SetupRailState.Complete
                 : i == (int)CurrentStep ? SetupRailState.Current
-                : SetupRailState.NotStarted;
+                : SetupRailState.Upcoming;
         }
     }
 

@@ -13,5 +13,5 @@ public sealed partial class SetupStepRailItem : ObservableObject
     /// Observable, because UpdateRail changes it on existing items and the view has to follow.
     /// </summary>
     [ObservableProperty]
-    private SetupRailState _state = SetupRailState.NotStarted;
+    private SetupRailState _state = SetupRailState.Upcoming;
 }
