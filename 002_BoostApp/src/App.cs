@@ -914,6 +914,7 @@ public partial class App : Application
         services.AddSingleton<ZenlavoAttachmentMonitor>();
         services.AddSingleton<StocktakeCompletionService>();
         services.AddSingleton<ResolutionProcessingService>();
+        services.AddSingleton<IResolutionProcessor>(sp => sp.GetRequiredService<ResolutionProcessingService>());
         services.AddSingleton<IStocktakeDialogs, StocktakeDialogService>();
         services.AddTransient<StocktakeShellViewModel>();
         services.AddTransient<StocktakeShellView>();

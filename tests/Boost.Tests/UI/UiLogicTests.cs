@@ -114,4 +114,22 @@ public class UiLogicTests
         Assert.EndsWith("WARN  second", lines[1]);
         Assert.EndsWith("ERROR third", lines[2]);
     }
+
+    [Fact]
+    public void HtmlClipboard_RepairRewritesTheOffsetsAroundTheFragment()
+    {
+        // A header whose offsets are wrong, as the grid writes it for text outside ASCII.
+        var broken = "Version:1.0\r\nStartHTML:00000000\r\nEndHTML:00000001\r\nStartFragment:00000002\r\nEndFragment:00000003\r\n"
+            + "<HTML><BODY><!--StartFragment--> <TABLE><TR><TD>Café</TD></TR></TABLE> <!--EndFragment--></BODY></HTML>";
+        var repaired = Boost.App.UI.Components.DataGridHtmlClipboard.Repair(broken)!;
+        var bytes = System.Text.Encoding.UTF8.GetBytes(repaired);
+        int Offset(string name) => int.Parse(System.Text.RegularExpressions.Regex.Match(repaired, name + @":(\d{8})").Groups[1].Value);
+
+        Assert.Equal("<TABLE><TR><TD>Café</TD></TR></TABLE>",
+            System.Text.Encoding.UTF8.GetString(bytes, Offset("StartFragment"), Offset("EndFragment") - Offset("StartFragment")));
+        Assert.StartsWith("<HTML>", System.Text.Encoding.UTF8.GetString(bytes, Offset("StartHTML"), 6));
+        Assert.Equal(bytes.Length, Offset("EndHTML"));
+        Assert.Null(Boost.App.UI.Components.DataGridHtmlClipboard.Repair("<TABLE></TABLE>"));
+        Assert.Null(Boost.App.UI.Components.DataGridHtmlClipboard.Repair(null));
+    }
 }

@@ -51,7 +51,7 @@ public sealed partial class StocktakeShellViewModel : ObservableObject, IStockta
         StocktakeCompletionService completionService,
         StocktakeReportPackageService reportPackageService,
         ZenlavoAttachmentMonitor attachmentMonitor,
-        ResolutionProcessingService processor,
+        IResolutionProcessor processor,
         IOrganizationApiClient orgApiClient,
         IAuthenticationService authService,
         IAccessControlService accessControl,

@@ -363,6 +363,9 @@ namespace Boost.App.UI.Components
 
         public void ExpandMenuPublic()
         {
+            // Back home, the rail shows in full and its items reflect the current selection.
+            IconSidebar.Visibility = Visibility.Visible;
+            BindSidebarItems();
         }
 
         // Public API
