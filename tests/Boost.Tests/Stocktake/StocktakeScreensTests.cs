@@ -1,0 +1,154 @@
+using System.Net;
+using Boost.App.Stocktake;
+using Boost.App.Stocktake.Components;
+using Boost.App.Stocktake.Screens.Counting;
+using Boost.App.Stocktake.Screens.Resolution;
+using Boost.App.Stocktake.Screens.Setup;
+using Boost.App.Stocktake.Shell;
+using Boost.App.UI.Controls;
+
+namespace Boost.Tests.Stocktake;
+
+public class StocktakeScreensTests
+{
+    [Fact]
+    public void StageRail_AdminCountAndSummary()
+    {
+        Assert.Equal([StageState.Done, StageState.Current, StageState.Future, StageState.Future],
+            StageRailState.From("reviewing", locationEnforcement: true).Select(s => s.State));
+        var aborted = StageRailState.From("Completed", locationEnforcement: false, aborted: true);
+        Assert.Equal((5, StageRailState.AbortedCompletedLabel, StageState.Current), (aborted.Count, aborted[^1].Label, aborted[^1].State));
+        Assert.All(StageRailState.From(null, false), s => Assert.Equal(StageState.Future, s.State));
+
+        Assert.True(AdminCountEligibility.CanAdminCount("Variance", locationEnforcement: false, "Reviewing"));
+        Assert.False(AdminCountEligibility.CanAdminCount("variance", locationEnforcement: true, "Reviewing"));
+        Assert.False(AdminCountEligibility.CanAdminCount("counted", locationEnforcement: true, "Active"));
+
+        var lines = SetupSummaryBuilder.Build(new SetupSummaryInput
+        {
+            SessionName = "March", IncludedItemCount = 1, StoresAreSeparatePremises = true, SelectedStoreCount = 2, LocationEnforcement = true,
+            SelectedLocationCount = 3, AssignLocations = true,
+        });
+        Assert.Equal("March will count 1 item across 2 stores.", lines[0]);
+        Assert.StartsWith("Counting is by location across 3 ZENLAVO locations", lines[1]);
+        Assert.Contains("Locations will be assigned to specific counters.", lines);
+    }
+
+    [Fact]
+    public void ScopeAndRules_ValidateNamesFiltersAndOptions()
+    {
+        var scope = new ScopeStepViewModel();
+        scope.Load(new StocktakeFilterOptions
+        {
+            ProductCodes = [new SelectableFilterItem { Value = "05", DisplayText = "Tiles" }],
+            Stores = [new SelectableFilterItem { Value = "1", DisplayText = "Main" }],
+        }, storesAreSeparatePremises: true);
+        scope.SessionName = " ";
+        foreach (var item in scope.ProductCodes.Concat(scope.Stores)) item.IsSelected = false;
+        Assert.False(scope.Validate());
+        Assert.Equal(("Give this stocktake a name before continuing.", "Select at least one product type to count."), (scope.ValidationMessage, scope.FiltersValidationMessage));
+        scope.SessionName = "March";
+        scope.ProductCodes[0].IsSelected = true;
+        Assert.False(scope.Validate());
+        Assert.Equal("Select at least one store to count.", scope.FiltersValidationMessage);
+
+        var rules = new RulesStepViewModel();
+        rules.SetMasterLocations(["A1"]);
+        rules.LocationEnforcement = true;
+        rules.RollTolerance = -1m;
+        Assert.False(rules.Validate(["A1"], hasLocationsFilter: false, hasProductTypesFilter: false, selectedLocationCount: 0));
+        Assert.Equal("Select at least one location to count when using Count by Location.", rules.LocationsValidationMessage);
+        Assert.Equal("Roll tolerance must be zero or greater.", rules.ValidationMessage);
+        Assert.Null(rules.BuildOptions().ScopeLocations);
+    }
+
+    private sealed class Navigator : IStocktakeNavigator
+    {
+        public List<string> Shown { get; } = new();
+        public bool CanInterruptForBackgroundTransition => true;
+        public bool HasPendingBackgroundTransition => false;
+        public Task NavigationCompletion => Task.CompletedTask;
+        public void ShowHome() => Shown.Add("Home");
+        public void ShowSetup(CloudStocktakeSession? draftOrTemplate, bool copy) => Shown.Add("Setup");
+        public void ShowCounting() => Shown.Add("Counting");
+        public void ShowResolution(bool reviewJustCompleted = false) => Shown.Add("Resolution");
+        public void ShowCompleted(Boost.App.Stocktake.Services.CompletionPipelineResult result, CloudStocktakeSession session) => Shown.Add("Completed");
+        public void ShowSettings() => Shown.Add("Settings");
+    }
+
+    [Fact]
+    public async Task Setup_OffersRetryWhenTheReadinessCheckFails()
+    {
+        var (service, fake) = Fake<IStocktakeService>.Create();
+        fake.On(nameof(IStocktakeService.GetStartReadinessAsync), _ => Task.FromException<StocktakeStartReadiness>(new InvalidOperationException("database offline")));
+        var setup = new SetupScreenViewModel(service, null, null, new Navigator(), _ => Task.CompletedTask);
+
+        await setup.LoadAsync(null, false);
+
+        Assert.Equal((true, true), (setup.IsBlocked, setup.CanRetry));
+        Assert.StartsWith("Couldn't read the local stocktake configuration.", setup.BlockedMessage);
+    }
+
+    private static Dictionary<string, object?> PreviewRow(string code, int seq) => new()
+    {
+        ["Prod_Code"] = code, ["Seq_Num"] = seq, ["Location"] = "A1", ["Roll_Item_Num"] = "R" + seq,
+    };
+
+    [Fact]
+    public async Task StartStep_UploadsActivatesRecordsSkippedItemsAndOpensTheSession()
+    {
+        var (service, fake) = Fake<IStocktakeService>.Create();
+        List<SkippedItemDto>? skipped = null;
+        var uploads = new Queue<StocktakeUploadResult>(
+        [
+            StocktakeUploadResult.Rejected("refused", new LocationEnforcementFailure { ItemsWithNoLocation = 2 }),
+            StocktakeUploadResult.Ok(),
+        ]);
+        fake.On(nameof(IStocktakeService.UploadStocktakeItemsAsync), _ => uploads.Dequeue())
+            .On(nameof(IStocktakeService.RecordSkippedItemsAsync), args => { skipped = (List<SkippedItemDto>)args[1]!; return true; })
+            .On(nameof(IStocktakeService.GetUncostedInventoryPreviewAsync), _ => new List<object> { PreviewRow("05", 9) })
+            .On(nameof(IStocktakeService.GetFilteredInventoryPreviewAsync), _ => new List<object> { PreviewRow("05", 1), PreviewRow("05", 2) });
+        var checks = new DataChecksStepViewModel(service, null!, null!);
+        await checks.Uncosted.RunAsync(null);
+        await checks.Review.RunAsync(null);
+
+        var start = new StartStepViewModel(service);
+        var uploaded = 0;
+        CloudStocktakeSession? opened = null;
+        start.UploadSucceeded += () => uploaded++;
+        start.StartCompleted += session => { opened = session; return Task.CompletedTask; };
+        var draft = new CloudStocktakeSession { SessionId = "s1", Name = "March" };
+        start.Prepare(draft, new StocktakeSessionOptions(), new SetupSummaryInput { SessionName = "March", IncludedItemCount = 2 }, checks);
+
+        await start.StartCommand.ExecuteAsync(null);
+        Assert.True(start.CanGoToInvalidLocations);
+        Assert.StartsWith("This stocktake uses Count by Location", start.ErrorText);
+        Assert.Equal((0, (CloudStocktakeSession?)null), (uploaded, opened));
+
+        await start.StartCommand.ExecuteAsync(null);
+        Assert.Equal((1, "Active"), (uploaded, opened!.Status));
+        Assert.Equal(("R9", "No cost"), (Assert.Single(skipped!).RollItemNum, skipped![0].SkipReason));
+        Assert.Equal(["UploadStocktakeItemsAsync", "UploadStocktakeItemsAsync", "RecordSkippedItemsAsync"],
+            fake.Calls.Where(c => c is "UploadStocktakeItemsAsync" or "RecordSkippedItemsAsync"));
+    }
+
+    private static ResolutionRowViewModel Row(string variance, string selected, AdjustmentConfig? adjustment = null) =>
+        new(new ResolutionData
+        {
+            Id = "r", ItemId = "i", VarianceType = variance, DefaultResolution = selected,
+            ResolutionConfig = adjustment is null ? null : new ResolutionConfig { Adjustment = adjustment },
+        });
+
+    [Fact]
+    public void ResolutionRows_OptionsAndReadiness()
+    {
+        Assert.Equal([ResolutionData.ResWriteOff, ResolutionData.ResMiscAdjust], Row("NOT-FOUND", ResolutionData.ResWriteOff).AvailableResolutions.Select(o => o.Value));
+        Assert.Equal([ResolutionData.ResHandledOnPrimary], Row("MOVE-DEST", ResolutionData.ResHandledOnPrimary).AvailableResolutions.Select(o => o.Value));
+
+        Assert.False(Row("QTY", ResolutionData.ResQtyAdjustment).IsReady);
+        Assert.True(Row("QTY", ResolutionData.ResQtyAdjustment, new AdjustmentConfig { Amount = 2m }).IsReady);
+        var manual = Row("QTY", ResolutionData.ResMiscAdjust);
+        Assert.Equal((true, false, "NOT READY - Review"), (manual.NeedsManualReview, manual.IsReady, manual.StatusLabel));
+        Assert.Equal(ResolutionData.ResMiscAdjust, ResolutionRowViewModel.NormalizeResolution("other-adj"));
+    }
+}
