@@ -1,6 +1,7 @@
 using System.Net;
 using Boost.App.Stocktake;
 using Boost.App.Stocktake.Components;
+using Boost.App.Stocktake.Data;
 using Boost.App.Stocktake.Screens.Counting;
 using Boost.App.Stocktake.Screens.Resolution;
 using Boost.App.Stocktake.Screens.Setup;
@@ -150,5 +151,66 @@ public class StocktakeScreensTests
         var manual = Row("QTY", ResolutionData.ResMiscAdjust);
         Assert.Equal((true, false, "NOT READY - Review"), (manual.NeedsManualReview, manual.IsReady, manual.StatusLabel));
         Assert.Equal(ResolutionData.ResMiscAdjust, ResolutionRowViewModel.NormalizeResolution("other-adj"));
+    }
+
+    [Fact]
+    public async Task Coordinator_RoutesStatusChanges_AndDefersThemWhileTheScreenIsBusy()
+    {
+        var (service, _) = Fake<IStocktakeService>.Create();
+        var (polling, pollingFake) = Fake<IStocktakePollingClient>.Create();
+        var (cloud, _) = Fake<IStocktakeCloudApiClient>.Create();
+        var navigator = new BusyNavigator { Busy = true };
+        using var coordinator = new SessionCoordinator(service, cloud, polling, null!, navigator);
+        coordinator.CurrentSession = new CloudStocktakeSession { SessionId = "s1", Status = "Reviewing" };
+
+        await coordinator.HandleSessionStatusChangedAsync("Resolving");
+        Assert.True(coordinator.HasPendingBackgroundTransition);
+        Assert.Empty(navigator.Shown);
+
+        navigator.Busy = false;
+        await coordinator.ReplayPendingBackgroundTransitionAsync();
+        Assert.Equal(["Resolution"], navigator.Shown);
+        Assert.False(coordinator.HasPendingBackgroundTransition);
+
+        await coordinator.HandleSessionStatusChangedAsync("Cancelled");
+        Assert.Equal(["Resolution", "Home"], navigator.Shown);
+        Assert.Null(coordinator.CurrentSession);
+        Assert.Contains("StopPollingAsync", pollingFake.Calls);
+    }
+
+    private sealed class BusyNavigator : IStocktakeNavigator
+    {
+        public bool Busy { get; set; }
+        public List<string> Shown { get; } = new();
+        public bool CanInterruptForBackgroundTransition => !Busy;
+        public bool HasPendingBackgroundTransition => false;
+        public Task NavigationCompletion => Task.CompletedTask;
+        public void ShowHome() => Shown.Add("Home");
+        public void ShowSetup(CloudStocktakeSession? draftOrTemplate, bool copy) => Shown.Add("Setup");
+        public void ShowCounting() => Shown.Add("Counting");
+        public void ShowResolution(bool reviewJustCompleted = false) => Shown.Add("Resolution");
+        public void ShowCompleted(Boost.App.Stocktake.Services.CompletionPipelineResult result, CloudStocktakeSession session) => Shown.Add("Completed");
+        public void ShowSettings() => Shown.Add("Settings");
+    }
+
+    [Fact]
+    public void ItemsFilter_FocusChipsStatusesAndSearch()
+    {
+        static StocktakeItemRow Item(string id, string? variance, string status) =>
+            new() { ItemId = id, ItemCode = id, ProdCode = "05", RollItemNum = "R" + id, Location = "A1", VarianceType = variance, Status = status };
+        StocktakeItemRow[] rows = [Item("1", "SHORT", "variance"), Item("2", null, "counted"), Item("3", null, "pending")];
+        var filter = new ItemsFilterState { Chip = ItemsChipFilter.Variances };
+        Assert.Equal(["1"], rows.Where(filter.Matches).Select(r => r.ItemId));
+
+        filter.Chip = ItemsChipFilter.All;
+        filter.StatusFilter.Add(CountStatusMapper.FromApiString("counted"));
+        Assert.Equal(["2"], rows.Where(filter.Matches).Select(r => r.ItemId));
+
+        filter.StatusFilter.Clear();
+        filter.SearchText = "r3";
+        Assert.Equal(["3"], rows.Where(filter.Matches).Select(r => r.ItemId));
+
+        filter.Focus(["1", "2"]);
+        Assert.Equal(["1", "2"], rows.Where(filter.Matches).Select(r => r.ItemId));
     }
 }
