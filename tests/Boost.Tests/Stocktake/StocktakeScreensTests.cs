@@ -213,4 +213,21 @@ public class StocktakeScreensTests
         filter.Focus(["1", "2"]);
         Assert.Equal(["1", "2"], rows.Where(filter.Matches).Select(r => r.ItemId));
     }
+
+    [Fact]
+    public void Completed_ProgressMarksEarlierStagesDone()
+    {
+        var (dialogs, _) = Fake<IStocktakeDialogs>.Create();
+        var completed = new Boost.App.Stocktake.Screens.Completed.CompletedScreenViewModel(
+            new CloudStocktakeSession { SessionId = "s1" }, null!, new Navigator(), _ => null, _ => { }, dialogs);
+        Assert.All(completed.Stages, s => Assert.Equal(Boost.App.Stocktake.Screens.Completed.PipelineStageState.Pending, s.State));
+
+        completed.ApplyProgress(new Boost.App.Stocktake.Services.CompletionPipelineProgress { Stage = "generate", Detail = "Inventory workbook" });
+        Assert.Equal(["Done", "Done", "Running", "Pending"], completed.Stages.Select(s => s.State.ToString()));
+        Assert.Equal("Inventory workbook", completed.Stages[2].Detail);
+
+        var aborted = new Boost.App.Stocktake.Screens.Completed.CompletedScreenViewModel(
+            new CloudStocktakeSession { SessionId = "s2", AbortedAt = DateTime.UtcNow }, null!, new Navigator(), _ => null, _ => { }, dialogs);
+        Assert.Equal(["Skipped", "Skipped", "Pending", "Pending"], aborted.Stages.Select(s => s.State.ToString()));
+    }
 }
