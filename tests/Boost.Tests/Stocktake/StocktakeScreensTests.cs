@@ -230,4 +230,39 @@ public class StocktakeScreensTests
             new CloudStocktakeSession { SessionId = "s2", AbortedAt = DateTime.UtcNow }, null!, new Navigator(), _ => null, _ => { }, dialogs);
         Assert.Equal(["Skipped", "Skipped", "Pending", "Pending"], aborted.Stages.Select(s => s.State.ToString()));
     }
+
+    [Fact]
+    public async Task Setup_CreatesTheDraft_UpdatesIt_AndReplacesItOnARename()
+    {
+        var (service, fake) = Fake<IStocktakeService>.Create();
+        var created = new Queue<string>(["s1", "s2"]);
+        var cancelled = new List<string>();
+        fake.On(nameof(IStocktakeService.GetStartReadinessAsync), _ => new StocktakeStartReadiness { ServiceCodeConfigured = true })
+            .On(nameof(IStocktakeService.GetAllMasterLocationsAsync), _ => new List<StocktakeMasterLocations>())
+            .On(nameof(IStocktakeService.GetOrgSettingsAsync), _ => new StocktakeOrgSettingsData())
+            .On(nameof(IStocktakeService.GetAvailableFilterOptionsAsync), _ => new StocktakeFilterOptions
+            {
+                ProductCodes = [new SelectableFilterItem { Value = "05", DisplayText = "Tiles", IsSelected = true }],
+            })
+            .On(nameof(IStocktakeService.CreateSessionAsync), args =>
+                new CloudStocktakeSession { SessionId = created.Dequeue(), Name = ((StocktakeSessionRequest)args[0]!).Name })
+            .On(nameof(IStocktakeService.UpdateSessionConfigAsync), args => new CloudStocktakeSession { SessionId = (string)args[0]!, Name = "March" })
+            .On(nameof(IStocktakeService.CancelDraftSessionAsync), args => { cancelled.Add((string)args[0]!); return true; });
+        var setup = new SetupScreenViewModel(service, null, null, new Navigator(), _ => Task.CompletedTask);
+        await setup.LoadAsync(null, false);
+        Assert.False(setup.IsBlocked, setup.BlockedMessage);
+
+        setup.Scope.SessionName = "March";
+        await setup.NextCommand.ExecuteAsync(null);
+        setup.BackCommand.Execute(null);
+        await setup.NextCommand.ExecuteAsync(null);
+        setup.BackCommand.Execute(null);
+        setup.Scope.SessionName = "April";
+        await setup.NextCommand.ExecuteAsync(null);
+
+        Assert.Equal(["CreateSessionAsync", "UpdateSessionConfigAsync", "CreateSessionAsync", "CancelDraftSessionAsync"],
+            fake.Calls.Where(c => c is "CreateSessionAsync" or "UpdateSessionConfigAsync" or "CancelDraftSessionAsync"));
+        Assert.Equal(["s1"], cancelled);
+        Assert.Null(setup.SaveError);
+    }
 }

@@ -177,21 +177,37 @@ public sealed partial class StocktakeShellViewModel : ObservableObject, IStockta
             if (_disposed) return;
             if (CurrentScreen is { } old)
             {
+                old.PropertyChanged -= OnScreenChanged;
                 await old.OnNavigatedFromAsync();
                 old.Dispose();
             }
             CurrentScreen = next;
+            next.PropertyChanged += OnScreenChanged;
             Header.Update(next);
             if (load is not null) await load();
             await next.OnNavigatedToAsync();
             // A background transition held back while a screen was busy runs once it stops blocking.
-            if (Coordinator.HasPendingBackgroundTransition && CanInterruptForBackgroundTransition && next is not SetupScreenViewModel)
+            if (Coordinator.HasPendingBackgroundTransition && CanInterruptForBackgroundTransition)
                 await Coordinator.ReplayPendingBackgroundTransitionAsync();
         }
         catch (Exception ex)
         {
             AppLog.Error("Stocktake: navigation failed", ex);
             _dialogs.ShowMessage("The stocktake screen couldn't be opened: " + ex.Message, "Stocktake", BoostMessageBoxType.Error, null);
+        }
+    }
+
+    /// <summary>A transition held back while the screen was busy runs once the screen stops blocking.</summary>
+    private async void OnScreenChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        try
+        {
+            if (ReferenceEquals(sender, CurrentScreen) && Coordinator.HasPendingBackgroundTransition && CanInterruptForBackgroundTransition)
+                await Coordinator.ReplayPendingBackgroundTransitionAsync();
+        }
+        catch (Exception ex)
+        {
+            AppLog.Error("Stocktake: a held-back transition could not be replayed", ex);
         }
     }
 
@@ -220,7 +236,11 @@ public sealed partial class StocktakeShellViewModel : ObservableObject, IStockta
         Coordinator.UnconfirmedAbortClosed -= OnUnconfirmedAbortClosed;
         Coordinator.CompletionPipelineStarted -= OnCompletionPipelineStarted;
         Coordinator.CompletionProgressReported -= OnCompletionProgressReported;
-        CurrentScreen?.Dispose();
+        if (CurrentScreen is { } screen)
+        {
+            screen.PropertyChanged -= OnScreenChanged;
+            screen.Dispose();
+        }
         Header.Dispose();
         Coordinator.Dispose();
     }
