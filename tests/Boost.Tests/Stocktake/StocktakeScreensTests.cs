@@ -92,7 +92,7 @@ public class StocktakeScreensTests
 
     private static Dictionary<string, object?> PreviewRow(string code, int seq) => new()
     {
-        ["Prod_Code"] = code, ["Seq_Num"] = seq, ["Location"] = "A1", ["Roll_Item_Num"] = "R" + seq,
+        ["Prod_Code"] = code, ["SeqNum"] = seq, ["Location"] = "A1", ["Roll_Item_Num"] = "R" + seq,
     };
 
     [Fact]
@@ -264,5 +264,50 @@ public class StocktakeScreensTests
             fake.Calls.Where(c => c is "CreateSessionAsync" or "UpdateSessionConfigAsync" or "CancelDraftSessionAsync"));
         Assert.Equal(["s1"], cancelled);
         Assert.Null(setup.SaveError);
+    }
+
+    private sealed class FixedClock(DateTime utc) : TimeProvider
+    {
+        public override DateTimeOffset GetUtcNow() => new(utc, TimeSpan.Zero);
+    }
+
+    [Fact]
+    public void SessionCard_ProgressAndAttachmentPosting()
+    {
+        var counting = new Boost.App.Stocktake.Screens.Home.SessionCardViewModel(
+            new CloudStocktakeSession { Status = "active", TotalItems = 8, CountedItems = 3 }, new Dictionary<int, string>());
+        Assert.Equal(("Counting", true, 37, "3 of 8 items counted"), (counting.StatusChipText, counting.HasProgress, counting.ProgressPercent, counting.ProgressText));
+
+        var completedAt = new DateTime(2026, 12, 1, 9, 0, 0, DateTimeKind.Utc);
+        var session = new CloudStocktakeSession
+        {
+            Status = "Completed", CompletedAt = completedAt,
+            ZenlavoAttachments = new ZenlavoAttachmentSummary { Planned = true, Total = 4, Posted = 1, Failed = 1 },
+        };
+        var posting = new Boost.App.Stocktake.Screens.Home.SessionCardViewModel(session, new Dictionary<int, string>(), new FixedClock(completedAt.AddHours(1)));
+        Assert.Equal((true, "Posting attachments to ZENLAVO - 2 of 4", 0.5, false), (posting.IsPostingAttachments, posting.AttachmentProgressText, posting.AttachmentProgressValue, posting.HasAttachmentFailures));
+
+        var later = new Boost.App.Stocktake.Screens.Home.SessionCardViewModel(session, new Dictionary<int, string>(), new FixedClock(completedAt.AddDays(2)));
+        Assert.Equal((false, true, "1 attachment failed"), (later.IsPostingAttachments, later.HasAttachmentFailures, later.AttachmentFailedText));
+    }
+
+    [Fact]
+    public async Task DataChecks_ContinueOnceEveryCardIsSettled_AndCountWhatIsLeftOut()
+    {
+        var (service, fake) = Fake<IStocktakeService>.Create();
+        fake.On(nameof(IStocktakeService.GetUncostedInventoryPreviewAsync), _ => new List<object> { PreviewRow("05", 9) })
+            .On(nameof(IStocktakeService.GetFilteredInventoryPreviewAsync), _ => new List<object> { PreviewRow("05", 1), PreviewRow("05", 2), PreviewRow("05", 9) });
+        var checks = new DataChecksStepViewModel(service, null!, null!);
+
+        await checks.RunAsync(new StocktakeFilterCriteria(), enforcementOn: false);
+        Assert.False(checks.InvalidLocations.Applicable);
+        Assert.False(checks.CanContinue);
+
+        checks.Uncosted.AcceptCommand.Execute(null);
+        checks.Review.AllRows[0].IsExcluded = true;
+        checks.Review.AcceptCommand.Execute(null);
+        Assert.True(checks.CanContinue);
+        Assert.Equal(2, checks.TotalExcludedCount);
+        Assert.Equal("Will be excluded: 2 items", checks.ExcludedSummary);
     }
 }
