@@ -8,7 +8,8 @@ public static class LaunchDecision
     /// <param name="downloadInFlight">Whether another process is staging a version right now.</param>
     public static LaunchAction Decide(StoreVersion? newest, UpdateCheckResult? check, bool downloadInFlight)
     {
-        bool offersVersion = check is { Manifest.Count: > 0 } && Version.TryParse(check.LatestVersion, out _);
+        Version? latest = check is { Manifest.Count: > 0 } && Version.TryParse(check.LatestVersion, out var parsed) ? parsed : null;
+        bool offersVersion = latest is not null;
         if (newest is not { } local)
         {
             if (offersVersion) return LaunchAction.DownloadThenLaunch;
@@ -18,7 +19,7 @@ public static class LaunchDecision
 
         // A newer release, or a minimum the local version falls below, is fetched before the start.
         bool belowMinimum = Version.TryParse(check.MinimumVersion, out var minimum) && local.Version < minimum;
-        if (offersVersion && (check.UpdateAvailable || belowMinimum) && Version.Parse(check.LatestVersion!) > local.Version)
+        if (offersVersion && (check.UpdateAvailable || belowMinimum) && latest > local.Version)
             return LaunchAction.DownloadThenLaunch;
 
         // An empty local runtime version reads as older than any required one.

@@ -65,8 +65,9 @@ public class StocktakeScreensTests
 
     private sealed class Navigator : IStocktakeNavigator
     {
+        public bool Busy { get; set; }
         public List<string> Shown { get; } = new();
-        public bool CanInterruptForBackgroundTransition => true;
+        public bool CanInterruptForBackgroundTransition => !Busy;
         public bool HasPendingBackgroundTransition => false;
         public Task NavigationCompletion => Task.CompletedTask;
         public void ShowHome() => Shown.Add("Home");
@@ -159,7 +160,7 @@ public class StocktakeScreensTests
         var (service, _) = Fake<IStocktakeService>.Create();
         var (polling, pollingFake) = Fake<IStocktakePollingClient>.Create();
         var (cloud, _) = Fake<IStocktakeCloudApiClient>.Create();
-        var navigator = new BusyNavigator { Busy = true };
+        var navigator = new Navigator { Busy = true };
         using var coordinator = new SessionCoordinator(service, cloud, polling, null!, navigator);
         coordinator.CurrentSession = new CloudStocktakeSession { SessionId = "s1", Status = "Reviewing" };
 
@@ -176,21 +177,6 @@ public class StocktakeScreensTests
         Assert.Equal(["Resolution", "Home"], navigator.Shown);
         Assert.Null(coordinator.CurrentSession);
         Assert.Contains("StopPollingAsync", pollingFake.Calls);
-    }
-
-    private sealed class BusyNavigator : IStocktakeNavigator
-    {
-        public bool Busy { get; set; }
-        public List<string> Shown { get; } = new();
-        public bool CanInterruptForBackgroundTransition => !Busy;
-        public bool HasPendingBackgroundTransition => false;
-        public Task NavigationCompletion => Task.CompletedTask;
-        public void ShowHome() => Shown.Add("Home");
-        public void ShowSetup(CloudStocktakeSession? draftOrTemplate, bool copy) => Shown.Add("Setup");
-        public void ShowCounting() => Shown.Add("Counting");
-        public void ShowResolution(bool reviewJustCompleted = false) => Shown.Add("Resolution");
-        public void ShowCompleted(Boost.App.Stocktake.Services.CompletionPipelineResult result, CloudStocktakeSession session) => Shown.Add("Completed");
-        public void ShowSettings() => Shown.Add("Settings");
     }
 
     [Fact]

@@ -18,9 +18,8 @@ public class StocktakeServicesTests
             return new HttpResponseMessage(status) { Content = new StringContent(text) };
         });
 
-    private static string Path(FakeHttpHandler api, int index = -1) =>
-        $"{api.Requests[index < 0 ? api.Requests.Count + index : index].Request.Method} {api.Requests[index < 0 ? api.Requests.Count + index : index].Request.RequestUri!.AbsolutePath}";
-
+    private static string Path(FakeHttpHandler api) =>
+        $"{api.Requests[^1].Request.Method} {api.Requests[^1].Request.RequestUri!.AbsolutePath}";
     [Fact]
     public async Task CloudClient_CallsEachJobMakes_AndTheErrorReplies()
     {

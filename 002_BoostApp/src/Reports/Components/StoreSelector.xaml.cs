@@ -72,12 +72,8 @@ public partial class StoreSelector : UserControl
     public void SelectStoresByValue(string storeValues)
     {
         if (string.IsNullOrEmpty(storeValues) || !IsInitialized) return;
-        if (!_storesLoaded)
-        {
-            _pendingStoreSelection = storeValues;
-            return;
-        }
-        FilterGrid.SetSelectedValues(storeValues.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        _pendingStoreSelection = storeValues;
+        ApplyPendingSelectionIfNeeded();
     }
 
     /// <summary>Comma-separated codes of the selected stores (a held selection before the stores load).</summary>

@@ -186,9 +186,7 @@ public sealed partial class StocktakeShellViewModel : ObservableObject, IStockta
             Header.Update(next);
             if (load is not null) await load();
             await next.OnNavigatedToAsync();
-            // A background transition held back while a screen was busy runs once it stops blocking.
-            if (Coordinator.HasPendingBackgroundTransition && CanInterruptForBackgroundTransition)
-                await Coordinator.ReplayPendingBackgroundTransitionAsync();
+            await ReplayHeldTransitionAsync();
         }
         catch (Exception ex)
         {
@@ -197,13 +195,18 @@ public sealed partial class StocktakeShellViewModel : ObservableObject, IStockta
         }
     }
 
-    /// <summary>A transition held back while the screen was busy runs once the screen stops blocking.</summary>
+    /// <summary>A background transition held back while a screen was busy runs once it stops blocking.</summary>
+    private Task ReplayHeldTransitionAsync() =>
+        Coordinator.HasPendingBackgroundTransition && CanInterruptForBackgroundTransition
+            ? Coordinator.ReplayPendingBackgroundTransitionAsync()
+            : Task.CompletedTask;
+
     private async void OnScreenChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         try
         {
-            if (ReferenceEquals(sender, CurrentScreen) && Coordinator.HasPendingBackgroundTransition && CanInterruptForBackgroundTransition)
-                await Coordinator.ReplayPendingBackgroundTransitionAsync();
+            if (ReferenceEquals(sender, CurrentScreen))
+                await ReplayHeldTransitionAsync();
         }
         catch (Exception ex)
         {
