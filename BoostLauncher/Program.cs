@@ -126,6 +126,10 @@ public static class Program
             new CompleteMarker { RuntimeVersion = check.RequiredRuntimeVersion! }.Write(version.Path);
             log.Info($"Launcher: runtime {check.RequiredRuntimeVersion} repaired in {version.Path}.");
         }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            log.Error($"Launcher: runtime repair of {version.Path} failed: {ex.Message}");
+        }
         finally
         {
             Directory.Delete(staging, recursive: true);

@@ -48,7 +48,8 @@ public static class ReleaseDownloader
                 await using (var file = File.Create(target))
                     await response.Content.CopyToAsync(file, ct);
             }
-            catch (HttpRequestException ex)
+            // A timeout or a connection dropped mid-file fails the download like a refused request.
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
             {
                 log.Error($"Download of {entry.Path} failed: {ex.Message}");
                 return false;

@@ -83,7 +83,7 @@ public sealed class DocsCache
                 Swap(name);
                 return DocsRefreshResult.Updated;
             }
-            catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or IOException or UnauthorizedAccessException)
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidDataException or IOException or UnauthorizedAccessException)
             {
                 return DocsRefreshResult.Unavailable;
             }

@@ -108,7 +108,7 @@ public class SignInTests : IDisposable
     }
 
     [Fact]
-    public async Task Heartbeat_PermissionsReplaceTheEntitlements_AndNoneKeepsThem()
+    public async Task Heartbeat_PermissionsReplaceTheEntitlements_ATimeoutKeepsTheSession_AndAnEndedSessionTerminates()
     {
         var auth = NewService();
         await auth.LoginAsync("ann@example.com", "pw");
@@ -123,6 +123,19 @@ public class SignInTests : IDisposable
         Assert.Equal(["BOOST.REPORTS"], auth.ExpiredFeatures);
         Assert.Empty(auth.SubFeatures);
         Assert.Equal("tok-1", auth.CurrentToken);
+
+        _replies["heartbeat"] = () => throw new TaskCanceledException("timed out");
+        await auth.SendHeartbeatAsync();
+        _replies["validateSession"] = () => throw new TaskCanceledException("timed out");
+        Assert.Equal(SessionValidationStatus.NetworkUnavailable, (await auth.ValidateSessionAsync()).Status);
+        Assert.True(auth.IsAuthenticated);
+
+        SessionValidationResult? ended = null;
+        auth.SessionTerminated += (_, e) => ended = e;
+        _replies["heartbeat"] = () => Json("""{"success":false,"message":"Signed in on another computer."}""", HttpStatusCode.Unauthorized);
+        await auth.SendHeartbeatAsync();
+        Assert.Equal("Signed in on another computer.", ended!.Message);
+        Assert.False(auth.IsAuthenticated);
     }
 
     [Fact]
@@ -178,14 +191,16 @@ public class SignInTests : IDisposable
             request.RequestUri!.AbsolutePath.EndsWith("features.enter") ? enters.Dequeue()() : Json("""{"success":true}"""));
         var service = new FeatureUsageService(new HttpClient(usage), auth);
 
-        Assert.True((await service.EnterFeatureAsync("BOOST.REPORTS")).Allowed);
+        // A report asks for its module's seat.
+        Assert.True((await service.EnterFeatureAsync("BOOST.REPORTS.GPCOMPARISON")).Allowed);
+        Assert.Equal("BOOST.REPORTS", JsonDocument.Parse(usage.Requests[^1].Body!).RootElement.GetProperty("featureCode").GetString());
         Assert.Equal("BOOST.REPORTS", service.CurrentFeature);
         var full = await service.EnterFeatureAsync("BOOST.STOCKTAKE");
         Assert.Equal((false, 3, 3, false), (full.Allowed, full.MaxUsers, full.CurrentUsers, full.IsNetworkError));
         var offline = await service.EnterFeatureAsync("BOOST.STOCKTAKE");
         Assert.Equal((false, true), (offline.Allowed, offline.IsNetworkError));
 
-        await service.EnterFeatureAsync("BOOST.REPORTS");
+        await service.EnterFeatureAsync("BOOST.REPORTS.QC");
         var reentry = JsonDocument.Parse(usage.Requests[^1].Body!).RootElement;
         Assert.False(reentry.GetProperty("createRecord").GetBoolean());
         Assert.Equal(42, reentry.GetProperty("sessionId").GetInt32());

@@ -86,6 +86,22 @@ public class LayoutAndLaunchTests
     }
 
     [Fact]
+    public async Task FailedDownload_LeavesNoStaging_AndTheInstalledVersionStarts()
+    {
+        using var temp = new TempDir();
+        var store = new VersionStore(temp.Path);
+        Directory.CreateDirectory(store.AppRoot);
+        store.TryPromote(store.CreateStagingDirectory("1.0.0"), "1.0.0", "10.0.2");
+        var offer = Offer("2.0.0", "x");
+        var http = new HttpClient(new FakeHttpHandler((_, _) => throw new TaskCanceledException("The download timed out.")));
+
+        Assert.False(await ReleaseDownloader.DownloadAndPromoteAsync(store, http, offer, new NoLog()));
+        Assert.Empty(Directory.GetDirectories(store.AppRoot, ".staging-*"));
+        Assert.Equal(LaunchAction.DownloadThenLaunch, LaunchDecision.Decide(store.NewestComplete(), offer, false));
+        Assert.Equal("1.0.0", store.NewestComplete()!.Value.Version.ToString());
+    }
+
+    [Fact]
     public void InUseLock_IsHeldUntilDisposed()
     {
         using var temp = new TempDir();

@@ -134,7 +134,7 @@ public class DocsTests
     }
 
     [Fact]
-    public async Task Cache_DownloadsChecksSwapsAndKeepsTheCurrentOnABrokenDownload()
+    public async Task Cache_DownloadsChecksSwapsAndKeepsTheCurrentOnABrokenOrTimedOutDownload()
     {
         using var temp = new TempDir();
         var zips = new Dictionary<string, byte[]>
@@ -147,7 +147,8 @@ public class DocsTests
         var latest = """{"success":true,"data":{"version":"1.0","downloadUrl":"http://localhost/v1.zip","sha256":"SHA"}}""".Replace("SHA", Sha("/v1.zip"));
         var handler = new FakeHttpHandler((request, _) => request.RequestUri!.AbsolutePath == "/api/docs.latest"
             ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(latest) }
-            : new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(zips[request.RequestUri.AbsolutePath]) });
+            : zips.TryGetValue(request.RequestUri.AbsolutePath, out var zip) ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(zip) }
+            : throw new TaskCanceledException("The download timed out."));
         var api = new DocsApiClient(new HttpClient(handler), "http://localhost/api/", () => "tok");
         var cache = new DocsCache(Path.Combine(temp.Path, "Docs"), api, new HttpClient(handler));
         var session = new DocsSessionCheck(cache);
@@ -165,7 +166,9 @@ public class DocsTests
 
         latest = latest.Replace("1.0", "1.1").Replace("v1.zip", "bad.zip").Replace(Sha("/v1.zip"), Sha("/bad.zip"));
         Assert.Equal(DocsRefreshResult.Unavailable, await session.CheckAsync(DocsCheckReason.UserRetry));
-        latest = latest.Replace("bad.zip", "v2.zip");
+        latest = latest.Replace("bad.zip", "slow.zip");
+        Assert.Equal(DocsRefreshResult.Unavailable, await session.CheckAsync(DocsCheckReason.UserRetry));
+        latest = latest.Replace("slow.zip", "v2.zip");
         Assert.Equal(DocsRefreshResult.Unavailable, await session.CheckAsync(DocsCheckReason.UserRetry));
         Assert.Equal(first, cache.CurrentBundlePath);
 

@@ -23,12 +23,15 @@ public sealed class AuthenticationService : IAuthenticationService
     private static readonly TimeSpan CacheLifetime = TimeSpan.FromDays(7);
     private const int RestoreAttempts = 3;
     private static readonly TimeSpan RestoreRetryDelay = TimeSpan.FromSeconds(5);
+    /// <summary>How often a signed-in session tells the server it is still in use.</summary>
+    private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromMinutes(1);
 
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     private readonly HttpClient _httpClient;
     private readonly string _cacheFilePath;
     private CachedAuthData? _session;
+    private CancellationTokenSource? _heartbeat;
 
     public AuthenticationService(HttpClient httpClient, IConfiguration configuration)
         : this(httpClient, configuration, Path.Combine(
@@ -89,6 +92,7 @@ public sealed class AuthenticationService : IAuthenticationService
         HasZenlavoApi = response.AdditionalInfo is JsonElement { ValueKind: JsonValueKind.Object } info
                         && info.TryGetProperty("hasZenlavoApi", out var api) && api.ValueKind == JsonValueKind.True;
         await SaveCacheAsync();
+        StartHeartbeat();
         RaiseStateChanged("Login");
         return response;
     }
@@ -140,11 +144,14 @@ public sealed class AuthenticationService : IAuthenticationService
         if (_session is not { } session) return;
         try
         {
-            var data = await CallAsync<HeartbeatData>(new HeartbeatRequest { SessionId = session.SessionId });
+            using var reply = await _httpClient.PostAsJsonAsync(AuthUrl, new HeartbeatRequest { SessionId = session.SessionId }, JsonOptions);
+            var envelope = await ReadAsync<ApiResponse<HeartbeatData>>(reply);
+            var result = Classify(reply, envelope);
             // A heartbeat without a permissions block keeps the current entitlements.
-            if (data?.Permissions is { } permissions) ApplyPermissions(permissions);
+            if (result.IsValid && envelope!.Data?.Permissions is { } permissions) ApplyPermissions(permissions);
+            else if (result.Status == SessionValidationStatus.SessionTerminated) await TerminateAsync(result);
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             // A missed heartbeat is retried on the next tick.
         }
@@ -157,24 +164,28 @@ public sealed class AuthenticationService : IAuthenticationService
         try
         {
             using var reply = await _httpClient.PostAsJsonAsync(AuthUrl, new { function = "validateSession", sessionId = session.SessionId }, JsonOptions);
-            var envelope = await ReadAsync<ApiResponse<object>>(reply);
-            if (reply.IsSuccessStatusCode && envelope is { Success: true })
-                return new SessionValidationResult { IsValid = true, Status = SessionValidationStatus.Valid };
-            // A server fault or a body that is not the API's envelope says nothing about the session.
-            if ((int)reply.StatusCode >= 500 || envelope is null)
-                return new SessionValidationResult { Status = SessionValidationStatus.NetworkUnavailable, Message = $"The server answered {(int)reply.StatusCode}." };
-
-            // The caller ends the session (its logout flushes what the session still holds).
-            return new SessionValidationResult
-            {
-                Status = SessionValidationStatus.SessionTerminated,
-                Message = envelope.Message is { Length: > 0 } message ? message : "Your session has ended.",
-            };
+            // The caller ends a terminated session (its logout flushes what the session still holds).
+            return Classify(reply, await ReadAsync<ApiResponse<object>>(reply));
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             return new SessionValidationResult { Status = SessionValidationStatus.NetworkUnavailable, Message = ex.Message };
         }
+    }
+
+    /// <summary>The session as the server's answer tells it.</summary>
+    private static SessionValidationResult Classify<T>(HttpResponseMessage reply, ApiResponse<T>? envelope)
+    {
+        if (reply.IsSuccessStatusCode && envelope is { Success: true })
+            return new SessionValidationResult { IsValid = true, Status = SessionValidationStatus.Valid };
+        // A server fault or a body that is not the API's envelope says nothing about the session.
+        if ((int)reply.StatusCode >= 500 || envelope is null)
+            return new SessionValidationResult { Status = SessionValidationStatus.NetworkUnavailable, Message = $"The server answered {(int)reply.StatusCode}." };
+        return new SessionValidationResult
+        {
+            Status = SessionValidationStatus.SessionTerminated,
+            Message = envelope.Message is { Length: > 0 } message ? message : "Your session has ended.",
+        };
     }
 
     public async Task<bool> HandleUnauthorizedResponseAsync()
@@ -238,6 +249,7 @@ public sealed class AuthenticationService : IAuthenticationService
                 if (!await CheckTokenAsync()) break;
                 cached.LastSuccessfulAuth = DateTime.UtcNow;
                 await SaveCacheAsync();
+                StartHeartbeat();
                 RaiseStateChanged("SessionRestored");
                 return true;
             }
@@ -280,7 +292,36 @@ public sealed class AuthenticationService : IAuthenticationService
         return true;
     }
 
-    public void Dispose() => _session = null;
+    public void Dispose()
+    {
+        StopHeartbeat();
+        _session = null;
+    }
+
+    /// <summary>Sends the heartbeat on every interval, off the UI thread, until the session ends.</summary>
+    private void StartHeartbeat()
+    {
+        StopHeartbeat();
+        var stop = _heartbeat = new CancellationTokenSource();
+        _ = Task.Run(async () =>
+        {
+            using var timer = new PeriodicTimer(HeartbeatInterval);
+            try
+            {
+                while (await timer.WaitForNextTickAsync(stop.Token))
+                    await SendHeartbeatAsync();
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        });
+    }
+
+    private void StopHeartbeat()
+    {
+        _heartbeat?.Cancel();
+        _heartbeat = null;
+    }
 
     private async Task<T?> CallAsync<T>(AuthRequest body) where T : class
     {
@@ -337,6 +378,7 @@ public sealed class AuthenticationService : IAuthenticationService
 
     private async Task ClearAsync(string reason)
     {
+        StopHeartbeat();
         _session = null;
         HasZenlavoApi = false;
         await InvalidateCachedSessionAsync();

@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Boost.App.Core;
 using Boost.App.Core.Interfaces;
 using Boost.App.Core.Models;
 using Boost.App.Stocktake;
@@ -33,6 +34,7 @@ public sealed class FeatureUsageService : IFeatureUsageService
 
     public async Task<FeatureEnterResult> EnterFeatureAsync(string featureCode)
     {
+        featureCode = TopLevel(featureCode);
         // A feature the user already holds a row for is updated in place rather than counted again.
         var request = new FeatureUsageRequest
         {
@@ -78,6 +80,7 @@ public sealed class FeatureUsageService : IFeatureUsageService
 
     public async Task ExitFeatureAsync(string featureCode)
     {
+        featureCode = TopLevel(featureCode);
         if (!_active.Remove(featureCode)) return;
         if (string.Equals(CurrentFeature, featureCode, StringComparison.OrdinalIgnoreCase)) CurrentFeature = null;
         await TryExitAsync(featureCode);
@@ -91,7 +94,7 @@ public sealed class FeatureUsageService : IFeatureUsageService
             await TryExitAsync(featureCode);
     }
 
-    public string GetEnforcementType(string featureCode) => _enforcement.GetValueOrDefault(featureCode)!;
+    public string GetEnforcementType(string featureCode) => _enforcement.GetValueOrDefault(TopLevel(featureCode))!;
 
     public void UpdateEnforcement(List<FeatureEnforcementInfo> enforcement)
     {
@@ -105,6 +108,9 @@ public sealed class FeatureUsageService : IFeatureUsageService
         _active.Clear();
         CurrentFeature = null;
     }
+
+    /// <summary>The top-level feature whose seats are counted: a report's code resolves to its module.</summary>
+    private static string TopLevel(string featureCode) => BoostFeatures.ResolveAccessEntry(featureCode)?.Feature ?? featureCode;
 
     /// <summary>A seat that cannot be given back expires on the server with the session.</summary>
     private async Task TryExitAsync(string featureCode)

@@ -34,10 +34,12 @@ public sealed class NavigationService : INotifyPropertyChanged
         NavigationStructure = BuildStructure();
         ApplyAccess();
         LoadPins();
+        // Sign-in can change away from the UI thread; the menu is refreshed on the thread that built it.
+        var uiContext = SynchronizationContext.Current;
         _authService.AuthenticationStateChanged += (_, _) =>
         {
-            ApplyAccess();
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NavigationStructure)));
+            if (uiContext is null || SynchronizationContext.Current == uiContext) RefreshAccess();
+            else uiContext.Send(_ => RefreshAccess(), null);
         };
     }
 
@@ -115,6 +117,12 @@ public sealed class NavigationService : INotifyPropertyChanged
         if (item is not null) item.IsSelected = true;
     }
 
+    private void RefreshAccess()
+    {
+        ApplyAccess();
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NavigationStructure)));
+    }
+
     /// <summary>Enables each gated item by its licence; a group is enabled while any of its items is.</summary>
     private void ApplyAccess()
     {
@@ -175,8 +183,7 @@ public sealed class NavigationService : INotifyPropertyChanged
                 Report("HRdeductions", "HR Deductions", BoostFeatures.HrDeductions),
                 Report("RescheduledJobs", "Rescheduled Jobs", BoostFeatures.RescheduledJobs),
                 Report("AdjustmentsReport", "Inventory Adjustments", BoostFeatures.InvAdjustments),
-                Report("MonthEndInventoryBalance", "Month End Inventory Balance", BoostFeatures.MonthEndInventoryBalance),
-                Report("EomReports", "Web Reports", BoostFeatures.EomReports, "Web")),
+                Report("MonthEndInventoryBalance", "Month End Inventory Balance", BoostFeatures.MonthEndInventoryBalance)),
             Group("QuanedorCustom", "Custom Modules", "Puzzle",
                 Report("EnterpriseManager", "Enterprise Manager Security", BoostFeatures.QuanedorEmSecurity),
                 Report("MarginReview", "Margin Review", BoostFeatures.QuanedorMarginReview),
@@ -188,6 +195,7 @@ public sealed class NavigationService : INotifyPropertyChanged
                 Report("InventoryMaintenance", "Inventory Maintenance", BoostFeatures.InventoryMaintenance, "Broom")),
             Report("AutoAp", "Auto-AP", BoostFeatures.AutoAp, "FileDocument"),
             Report("Samples", "Samples", BoostFeatures.Samples, "Flask"),
+            Report("EomReports", "Web Reports", BoostFeatures.EomReports, "Web"),
             Report("AiAssistant", "AI Assistant", BoostFeatures.AiAssistant, "Robot"),
             Report("Documentation", "Documentation", null!, "BookOpenVariant"),
             Group("Administration", "Administration", "Cog",

@@ -88,7 +88,13 @@ namespace Boost.App.UI.Windows
         {
             if (!PortalWebMessages.IsFromOrigin(e.Source, _expectedOrigin))
                 return;
-            if (PortalWebMessages.TryParseFeatureOpen(e.TryGetWebMessageAsString(), out var featureCode, out var subFeature))
+            var raw = e.TryGetWebMessageAsString();
+            if (raw == "auth_expired")
+            {
+                Dispatcher.Invoke(() => ((App)Application.Current).ReturnToLoginAsync("Your session has expired."));
+                return;
+            }
+            if (PortalWebMessages.TryParseFeatureOpen(raw, out var featureCode, out var subFeature))
                 _featureAccessRecorder.RecordOpen(featureCode, subFeature);
         }
 
