@@ -2126,9 +2126,14 @@ namespace Boost.App.Reports
                 {
                     var worksheet = workbook.Worksheets.Add("Billing Group");
                     var config = ReportColumnConfigurations.GetGpComparisonColumnConfiguration("BillingGroupDataGrid");
-                    // The Grp_ columns added by MergeRollupIntoBillingGroupDetail are written
-                    // through the grid's own columns bound to them.
-                    _exportService.ExportDataGridToWorksheet(BillingGroupDataGrid, worksheet, config, billingGroupData);
+                    // The Grp_ columns added by MergeRollupIntoBillingGroupDetail are passed by
+                    // name, so the export service can treat those rollup cells as their own set.
+                    var billingGroupColumnTags = billingGroupData.Columns.Cast<DataColumn>()
+                        .Where(c => c.ColumnName.StartsWith("Grp_", StringComparison.Ordinal))
+                        .Select(c => c.ColumnName)
+                        .ToArray();
+                    _exportService.ExportDataGridToWorksheet(BillingGroupDataGrid, worksheet, config, billingGroupData,
+                        overrideCellTags: billingGroupColumnTags);
                 }
 
                 workbook.SaveAs(fileName);

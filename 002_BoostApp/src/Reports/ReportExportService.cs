@@ -228,6 +228,7 @@ namespace Boost.App.Reports
         /// <param name="startRow">Row to start writing (default 1).</param>
         /// <param name="startColumn">Starting column index (default 1).</param>
         /// <param name="applySheetChrome">If <c>false</c>, does not freeze panes or apply autofilter — use when several grids share one worksheet (e.g. Job Costing sections).</param>
+        /// <param name="overrideCellTags">Columns of <paramref name="underlyingData"/>, by name, written after the grid's columns (e.g. GP Comparison's Grp_ rollup figures).</param>
         public void ExportDataGridToWorksheet(
             DataGrid dataGrid,
             IXLWorksheet worksheet,
@@ -236,7 +237,8 @@ namespace Boost.App.Reports
             string[]? excludeColumns = null,
             int startRow = 1,
             int startColumn = 1,
-            bool applySheetChrome = true)
+            bool applySheetChrome = true,
+            string[]? overrideCellTags = null)
         {
             // Extract column headers (with wrapping), PropertyPath, IsTemplate on UI thread
             List<ExportColumnInfo> columns = null!;
@@ -280,6 +282,8 @@ namespace Boost.App.Reports
                     gridItems = itemsToExport?.Cast<object>().ToList() ?? new List<object>();
                 }
             });
+            if (overrideCellTags != null && underlyingData != null)
+                columns.AddRange(overrideCellTags.Where(underlyingData.Columns.Contains).Select(name => new ExportColumnInfo(name, name, false)));
 
             // Write header row with wrapping
             for (int i = 0; i < columns.Count; i++)

@@ -21,9 +21,12 @@ public class StocktakeScreensTests
         Assert.Equal((5, StageRailState.AbortedCompletedLabel, StageState.Current), (aborted.Count, aborted[^1].Label, aborted[^1].State));
         Assert.All(StageRailState.From(null, false), s => Assert.Equal(StageState.Future, s.State));
 
-        Assert.True(AdminCountEligibility.CanAdminCount("Variance", locationEnforcement: false, "Reviewing"));
-        Assert.False(AdminCountEligibility.CanAdminCount("variance", locationEnforcement: true, "Reviewing"));
-        Assert.False(AdminCountEligibility.CanAdminCount("counted", locationEnforcement: true, "Active"));
+        // The Items view shows Admin Count through the view model's stage-open flag and the
+        // converter's item check (neither loads here without WPF).
+        Assert.True(AdminCountEligibility.IsStageOpen(locationEnforcement: false, "Reviewing"));
+        Assert.False(AdminCountEligibility.IsStageOpen(locationEnforcement: true, "Reviewing"));
+        Assert.True(AdminCountEligibility.IsItemEligible("Variance"));
+        Assert.False(AdminCountEligibility.IsItemEligible("counted"));
 
         var lines = SetupSummaryBuilder.Build(new SetupSummaryInput
         {
@@ -93,11 +96,11 @@ public class StocktakeScreensTests
 
     private static Dictionary<string, object?> PreviewRow(string code, int seq) => new()
     {
-        ["Prod_Code"] = code, ["SeqNum"] = seq, ["Location"] = "A1", ["Roll_Item_Num"] = "R" + seq,
+        ["Prod_Code"] = code, ["SeqNum"] = seq, ["Location"] = "A1", ["Roll_Item_Num"] = "R" + seq, ["Store"] = "Main", ["StoreCode"] = 3,
     };
 
     [Fact]
-    public async Task StartStep_UploadsActivatesRecordsSkippedItemsAndOpensTheSession()
+    public async Task StartStep_UploadsRecordsSkippedItemsAndOpensTheSession()
     {
         var (service, fake) = Fake<IStocktakeService>.Create();
         List<SkippedItemDto>? skipped = null;
@@ -128,8 +131,9 @@ public class StocktakeScreensTests
         Assert.Equal((0, (CloudStocktakeSession?)null), (uploaded, opened));
 
         await start.StartCommand.ExecuteAsync(null);
-        Assert.Equal((1, "Active"), (uploaded, opened!.Status));
-        Assert.Equal(("R9", "No cost"), (Assert.Single(skipped!).RollItemNum, skipped![0].SkipReason));
+        Assert.Equal((1, "s1"), (uploaded, opened!.SessionId));
+        // A skipped item names its store by code, as the master list does.
+        Assert.Equal(("R9", "No cost", "3"), (Assert.Single(skipped!).RollItemNum, skipped![0].SkipReason, skipped[0].Store));
         Assert.Equal(["UploadStocktakeItemsAsync", "UploadStocktakeItemsAsync", "RecordSkippedItemsAsync"],
             fake.Calls.Where(c => c is "UploadStocktakeItemsAsync" or "RecordSkippedItemsAsync"));
     }

@@ -78,6 +78,11 @@ public sealed partial class StocktakeShellViewModel : ObservableObject, IStockta
         Coordinator.UnconfirmedAbortClosed += OnUnconfirmedAbortClosed;
         Coordinator.CompletionPipelineStarted += OnCompletionPipelineStarted;
         Coordinator.CompletionProgressReported += OnCompletionProgressReported;
+        Coordinator.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(SessionCoordinator.IsCancelInProgress) && CurrentScreen is ResolutionScreenViewModel resolution)
+                resolution.IsCancelInProgress = Coordinator.IsCancelInProgress;
+        };
     }
 
     public SessionCoordinator Coordinator { get; }
@@ -135,7 +140,10 @@ public sealed partial class StocktakeShellViewModel : ObservableObject, IStockta
         var resolution = new ResolutionScreenViewModel(_apiClient, _authService, _processor,
             new ResolutionConfigDialogLauncher(_apiClient, _orgApiClient),
             new ResolutionDefaultsProvider(_service, _orgApiClient, _authService),
-            _dialogs, Coordinator.NotifyResolutionsCompleteAsync, _authService.CurrentUser?.Id ?? 0);
+            _dialogs, Coordinator.NotifyResolutionsCompleteAsync, _authService.CurrentUser?.Id ?? 0)
+        {
+            IsCancelInProgress = Coordinator.IsCancelInProgress,
+        };
         Navigate(resolution, () => resolution.LoadAsync(session,
             itemId => store?.Items.FirstOrDefault(i => i.ItemId == itemId)?.PrintNote, reviewJustCompleted));
     }

@@ -9,10 +9,12 @@ public sealed class LockRetryVisibilityConverter : IValueConverter
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
         // Any value that is not a ResolutionLockState hides the control. It is shown only in the
-        // states whose message offers Try Again: a failed check and a lost hold.
+        // states whose message offers Try Again: a failed check, a lost hold and a hold on another
+        // computer.
         var show = value is ResolutionLockState state &&
                    (state == ResolutionLockState.Error ||
-                    state == ResolutionLockState.Lost);
+                    state == ResolutionLockState.Lost ||
+                    state == ResolutionLockState.HeldElsewhere);
 
         return show ? Visibility.Visible : Visibility.Collapsed;
     }

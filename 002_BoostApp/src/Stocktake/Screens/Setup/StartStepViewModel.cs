@@ -114,7 +114,7 @@ public sealed partial class StartStepViewModel : ObservableObject
             foreach (var item in items)
                 skipped.TryAdd(item.Key, new SkippedItemDto
                 {
-                    Location = item.Location, Store = item.Store, ProdCode = item.ProdCode, RollItemNum = item.RollItemNum,
+                    Location = item.Location, Store = item.StoreCode.ToString(), ProdCode = item.ProdCode, RollItemNum = item.RollItemNum,
                     Unit = item.Unit, Supplier = item.Supplier, Manufacturer = item.Manufacturer, StyleDesc = item.StyleDesc,
                     Color = item.Color, OnHandQty = item.AmtOnHand, UnitConversion = item.UnitConversion, GrossCost = item.GrossCost,
                     GrossValue = item.GrossValue, Received = item.AmtRcvd, Reserved = item.AmtResv, Available = item.AmtAvail,
