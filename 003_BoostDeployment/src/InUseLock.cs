@@ -12,9 +12,6 @@ public sealed class InUseLock : IDisposable
 
     private InUseLock(FileStream file) => _file = file;
 
-    /// <summary>The path of the lock file.</summary>
-    public string LockFilePath => _file.Name;
-
     /// <summary>Takes the lock on <paramref name="versionDir"/>, or returns null when the file cannot be created.</summary>
     public static InUseLock? TryAcquire(string versionDir)
     {

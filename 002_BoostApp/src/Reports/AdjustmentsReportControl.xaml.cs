@@ -607,7 +607,6 @@ public sealed partial class AdjustmentsReportControl : IReportControl, IDisposab
         }
     }
 
-
     private void GroupItem_Loaded(object sender, RoutedEventArgs e)
     {
         if (sender is not GroupItem groupItem) return;

@@ -567,7 +567,6 @@ namespace Boost.App.Reports
             return dt;
         }
 
-
         #endregion
 
         #region UI Utility Handlers (expander toggle, clear focus, row-level mouse guards)
@@ -843,7 +842,6 @@ namespace Boost.App.Reports
             ws.Range(headerRow, 1, dataRow - 1, columns.Count).SetAutoFilter();
             ws.Columns().AdjustToContents();
         }
-
 
         #endregion
     }

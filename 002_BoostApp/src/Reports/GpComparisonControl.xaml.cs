@@ -933,7 +933,6 @@ namespace Boost.App.Reports
             }
         }
 
-
         /// <summary>
         /// Grouping is added to the default view shared with the DataView. Adding it a second time
         /// would nest a duplicate group level.

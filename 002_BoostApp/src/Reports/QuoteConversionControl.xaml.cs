@@ -1235,7 +1235,6 @@ namespace Boost.App.Reports
             return result;
         }
 
-
         private static dynamic ComputeJobTypeMetrics(
             IEnumerable<DataRow> rows, string jobType, string label, int sortOrder)
         {

@@ -4,8 +4,8 @@ using System.Globalization;
 
 namespace Boost.App.Reports;
 
-// The report screens' rules over their procedures' result sets, apart from the controls so that
-// they run without a window.
+// The report screens' rules over their procedures' result sets: they work on the tables alone,
+// apart from the controls that show them.
 
 internal static class GpComparisonRules
 {

@@ -627,7 +627,6 @@ namespace Boost.App.Reports
             }
         }
 
-
         #endregion
 
         #region UI State Management

@@ -237,7 +237,6 @@ namespace Boost.App.Reports
                 YtdPeriodText.Text = periodText;
         }
 
-
         /// <summary>
         /// Loads the FY start month from the database.
         /// </summary>
@@ -565,7 +564,6 @@ namespace Boost.App.Reports
                 SetFilteringState(false);
             }
         }
-
 
         #endregion
 

@@ -1,4 +1,3 @@
-
 namespace Boost.App.Stocktake;
 
 /// <summary>

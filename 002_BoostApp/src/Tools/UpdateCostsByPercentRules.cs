@@ -4,8 +4,8 @@ namespace Boost.App.Tools;
 
 /// <summary>
 /// The CSV rules of Update Costs by Percent: the cost columns of each data row are multiplied by the
-/// percentages typed, and the line is written back as it was otherwise. Apart from the control so
-/// they run without a window.
+/// percentages typed, and the line is written back as it was otherwise. They work on the file's lines
+/// alone, apart from the control that takes the percentages.
 /// </summary>
 internal static class UpdateCostsByPercentRules
 {

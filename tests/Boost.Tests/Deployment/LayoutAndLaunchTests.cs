@@ -107,9 +107,10 @@ public class LayoutAndLaunchTests
         using var temp = new TempDir();
         var held = InUseLock.TryAcquire(temp.Path);
         Assert.NotNull(held);
-        Assert.True(File.Exists(held.LockFilePath));
+        var lockFile = Path.Combine(temp.Path, $".inuse-{Environment.ProcessId}");
+        Assert.True(File.Exists(lockFile));
         held.Dispose();
-        Assert.False(File.Exists(held.LockFilePath));
+        Assert.False(File.Exists(lockFile));
         Assert.Null(InUseLock.TryAcquire(Path.Combine(temp.Path, "missing")));
     }
 }

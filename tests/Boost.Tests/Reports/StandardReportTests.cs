@@ -71,12 +71,22 @@ public class StandardReportTests
         {
             ["SalesRep"] = name, ["SortOrder"] = sortOrder, ["TotalQuoteCount"] = quotes, ["ConversionRate"] = rate,
         };
-        var vm = QuoteConversionDashboardViewModel.Build(
-            new Dictionary<string, object?> { ["TotalQuoteCount"] = 3, ["ConvertedQuoteCount"] = 5, ["ConversionRate"] = 0.2534m },
-            [Rep("STORE AVERAGE", 0, 40, 0.3m), Rep("Bob", 1, 10, 0.6m), Rep("Ann", 1, 12, 0.2m), Rep("New", 1, 2, 1m)],
-            []);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-AU");
+        QuoteConversionDashboardViewModel vm;
+        try
+        {
+            vm = QuoteConversionDashboardViewModel.Build(
+                new Dictionary<string, object?> { ["TotalQuoteCount"] = 3, ["ConvertedQuoteCount"] = 5, ["ConversionRate"] = 0.2534m },
+                [Rep("STORE AVERAGE", 0, 40, 0.3m), Rep("Bob", 1, 10, 0.6m), Rep("Ann", 1, 12, 0.2m), Rep("New", 1, 2, 1m)],
+                []);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
         Assert.Equal(0, vm.UnconvertedCount);
-        Assert.Equal(0.2534m.ToString("P2", CultureInfo.CurrentCulture), vm.ConversionRateText);
+        Assert.Equal("25.34%", vm.ConversionRateText);
         var bars = Assert.IsType<RowSeries<double>>(Assert.Single(vm.RepConversionSeries));
         Assert.Equal([20d, 60d], bars.Values!);
         Assert.Single(vm.RepConversionSections);

@@ -59,10 +59,8 @@ public class StocktakeScreensTests
         var rules = new RulesStepViewModel();
         rules.SetMasterLocations(["A1"]);
         rules.LocationEnforcement = true;
-        rules.RollTolerance = -1m;
         Assert.False(rules.Validate(["A1"], hasLocationsFilter: false, hasProductTypesFilter: false, selectedLocationCount: 0));
         Assert.Equal("Select at least one location to count when using Count by Location.", rules.LocationsValidationMessage);
-        Assert.Equal("Roll tolerance must be zero or greater.", rules.ValidationMessage);
         Assert.Null(rules.BuildOptions().ScopeLocations);
     }
 

@@ -14,7 +14,7 @@ namespace Boost.App.Core.Services;
 /// the entitlements (features, sub-features, expired, trials, enforcement, stores) that the login,
 /// the token check and the heartbeat's permissions refresh. Every call goes to the one auth endpoint
 /// with the operation named in the body's <c>function</c> field. The signed-in session is cached per
-/// Windows user so that a restart can resume it after the server confirms the token.
+/// Windows user; <see cref="TryRestoreSessionAsync"/> resumes it only after the server confirms the token.
 /// </summary>
 public sealed class AuthenticationService : IAuthenticationService
 {
