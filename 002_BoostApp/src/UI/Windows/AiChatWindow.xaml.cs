@@ -148,7 +148,7 @@ namespace Boost.App.UI.Windows
 
             // The window closes before the app returns to the login screen, so this window's
             // Closed handler clears the seeded session.
-            if (raw == "auth_expired")
+            if (raw == PortalWebMessages.AuthExpired)
             {
                 Dispatcher.Invoke(() =>
                 {

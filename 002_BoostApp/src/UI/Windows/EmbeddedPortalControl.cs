@@ -89,7 +89,7 @@ namespace Boost.App.UI.Windows
             if (!PortalWebMessages.IsFromOrigin(e.Source, _expectedOrigin))
                 return;
             var raw = e.TryGetWebMessageAsString();
-            if (raw == "auth_expired")
+            if (raw == PortalWebMessages.AuthExpired)
             {
                 Dispatcher.Invoke(() => ((App)Application.Current).ReturnToLoginAsync("Your session has expired."));
                 return;
