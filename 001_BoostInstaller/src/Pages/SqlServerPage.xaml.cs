@@ -16,6 +16,7 @@ namespace Boost.Installer.Pages
         /// auth mode clears it.
         /// </summary>
         private bool _testPassed;
+        private int _testGeneration;
 
         public SqlServerPage(InstallerConfig config)
         {
@@ -50,6 +51,7 @@ namespace Boost.Installer.Pages
         private void ResetTest()
         {
             _testPassed = false;
+            _testGeneration++;
             TestResultPanel.Visibility = Visibility.Collapsed;
             // Tells the wizard to re-query Validate, which now returns false.
             ValidationChanged?.Invoke(this, EventArgs.Empty);
@@ -60,12 +62,21 @@ namespace Boost.Installer.Pages
             // The button is disabled while testing so a second test cannot overlap the first.
             TestButton.IsEnabled = false;
             TestButton.Content = "Testing...";
+            var generation = _testGeneration;
 
             var result = await ConnectionTester.TestConnectionAsync(
                 ServerNameTextBox.Text.Trim(),
                 WindowsAuthRadio.IsChecked == true,
                 UsernameTextBox.Text.Trim(),
                 PasswordBox.Password);
+
+            // Inputs changed while testing; this result belongs to the old values.
+            if (generation != _testGeneration)
+            {
+                TestButton.IsEnabled = true;
+                TestButton.Content = "Test Connection";
+                return;
+            }
 
             // A successful connection without admin rights still counts as a failed test.
             _testPassed = result is not null && result.Success && result.HasAdminAccess;
