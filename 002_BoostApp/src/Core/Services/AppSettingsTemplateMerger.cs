@@ -249,7 +249,7 @@ public sealed class AppSettingsTemplateMerger
                 Thread.Sleep(WriteRetryDelayMs);
                 continue;
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 try { if (File.Exists(tempPath)) File.Delete(tempPath); } catch { /* best-effort cleanup */ }
                 return false;
