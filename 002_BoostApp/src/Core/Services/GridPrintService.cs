@@ -276,6 +276,8 @@ public class DataGridPrintService
             double d => d.ToString(format, CultureInfo.CurrentCulture),
             float f => f.ToString(format, CultureInfo.CurrentCulture),
             DateTime dt => dt.ToString(format, CultureInfo.CurrentCulture),
+            IFormattable other when !stringFormat.Contains('{') => other.ToString(format, CultureInfo.CurrentCulture),
+            _ when !stringFormat.Contains('{') => value.ToString() ?? string.Empty,
             _ => string.Format(CultureInfo.CurrentCulture, stringFormat.Replace("{}", string.Empty), value),
         };
     }
