@@ -503,9 +503,9 @@ namespace Boost.App.Core.Services
                                 }
                             }
                         }
-                        catch
+                        catch (JsonException)
                         {
-                            // If we can't read existing settings, we'll just write what we have
+                            // If existing settings can't be parsed, we'll just write what we have
                         }
                     }
                     // Apply only our dirty categories to the merged settings
@@ -751,6 +751,11 @@ namespace Boost.App.Core.Services
                     // ["a","b"].
                     return (T)(object)strValue.Split(',');
                 }
+            }
+            // DateTime is stored as its tick count and read back as a long
+            if (typeof(T) == typeof(DateTime) && value is long ticks)
+            {
+                return (T)(object)new DateTime(ticks);
             }
             // Basic type conversions
             try
