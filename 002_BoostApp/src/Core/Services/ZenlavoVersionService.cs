@@ -99,7 +99,7 @@ namespace Boost.App.Core.Services
                 };
             }
 
-            var compatibility = parsed >= MinimumVersion
+            var compatibility = new Version(parsed.Major, parsed.Minor, Math.Max(parsed.Build, 0)) >= MinimumVersion
                 ? ZenlavoCompatibility.Compatible
                 : ZenlavoCompatibility.TooOld;
 
