@@ -26,7 +26,7 @@ public partial class ColumnVisibilityControl : UserControl
 		nameof( SettingsIdentifier ), typeof( string ), typeof( ColumnVisibilityControl ), new PropertyMetadata( string.Empty ) );
 
 	public static readonly DependencyProperty RequiredColumnsProperty = DependencyProperty.Register(
-		nameof( RequiredColumns ), typeof( IEnumerable<string> ), typeof( ColumnVisibilityControl ), new PropertyMetadata() );
+		nameof( RequiredColumns ), typeof( IEnumerable<string> ), typeof( ColumnVisibilityControl ), new PropertyMetadata( null, OnRequiredColumnsChanged ) );
 
 	public static readonly DependencyProperty TargetDataGridProperty = DependencyProperty.Register(
 		nameof( TargetDataGrid ), typeof( DataGrid ), typeof( ColumnVisibilityControl ), new PropertyMetadata() );
@@ -63,7 +63,7 @@ public partial class ColumnVisibilityControl : UserControl
 			// not affect it.
 			this.SetValue( RequiredColumnsProperty, value.ToArray() );
 			// The set is what filters chips. Setting the dependency property directly, for example
-			// from XAML, skips this setter and leaves the set stale.
+			// from XAML, refreshes the set through the property-changed callback.
 			this._requiredColumnsSet = [ ..value ];
 		}
 	}
@@ -127,6 +127,16 @@ public partial class ColumnVisibilityControl : UserControl
 		// is refreshed; a null value is ignored.
 		if ( d is ColumnVisibilityControl control && e.NewValue is string columnName )
 			control.RequiredColumns = new[] { columnName };
+	}
+
+
+	/// <summary>Keeps the required-column lookup set in step with the RequiredColumns property value.</summary>
+	private static void OnRequiredColumnsChanged( DependencyObject d, DependencyPropertyChangedEventArgs e )
+	{
+		if ( d is ColumnVisibilityControl control )
+			control._requiredColumnsSet = e.NewValue is IEnumerable<string> columns
+				? new HashSet<string>( columns )
+				: new HashSet<string>();
 	}
 	#endregion
 
@@ -214,6 +224,7 @@ public partial class ColumnVisibilityControl : UserControl
 	/// </summary>
 	public void Cleanup()
 	{
+		this.DetachGridHandlers();
 		this._saveTimer?.Dispose();
 		this._saveTimer = null;
 		// Handlers are detached before the list is cleared, since the items outlive this control's
@@ -322,8 +333,9 @@ public partial class ColumnVisibilityControl : UserControl
 				this.UpdateToggleLabelColor();
 			}
 
-			// These handlers and the width subscriptions are never removed on reinitialization, so
-			// initializing twice on the same grid subscribes them twice.
+			// These handlers and the width subscriptions are removed first, so initializing twice
+			// on the same grid subscribes them once.
+			this.DetachGridHandlers();
 			this.TargetDataGrid!.ColumnReordered += this.DataGrid_ColumnChanged;
 			this.TargetDataGrid!.ColumnDisplayIndexChanged += this.DataGrid_ColumnChanged;
 
@@ -349,6 +361,25 @@ public partial class ColumnVisibilityControl : UserControl
 				$"Error initializing column visibility: {ex.Message}",
 				"Initialization Error",
 				BoostMessageBoxType.Warning );
+		}
+	}
+
+
+	/// <summary>
+	/// Removes the grid and column-width handlers from the target DataGrid.
+	/// </summary>
+	private void DetachGridHandlers()
+	{
+		if ( this.TargetDataGrid == null )
+			return;
+
+		this.TargetDataGrid.ColumnReordered -= this.DataGrid_ColumnChanged;
+		this.TargetDataGrid.ColumnDisplayIndexChanged -= this.DataGrid_ColumnChanged;
+		foreach ( var column in this.TargetDataGrid.Columns )
+		{
+			System.ComponentModel.DependencyPropertyDescriptor
+				.FromProperty( DataGridColumn.WidthProperty, column.GetType() )?
+				.RemoveValueChanged( column, this.DataGridColumn_WidthChanged );
 		}
 	}
 
