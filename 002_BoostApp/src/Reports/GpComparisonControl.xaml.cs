@@ -842,6 +842,7 @@ namespace Boost.App.Reports
                 if (ex.Message.Contains("No results found") || ex.Message.Contains("No store data found"))
                 {
                     ClearDataGrids();
+                    _results = null;
                     ResultsContainer.Visibility = Visibility.Collapsed;
                     ParametersExpander.IsExpanded = true;
 
