@@ -29,10 +29,10 @@ namespace Boost.App.Reports.MarginReview
     /// </summary>
     public static class MarginClassifier
     {
-        // GP% is a share of sales. The abs-sales denominator classifies a
+        // GP% is a share of sales. The signed-sales denominator classifies a
         // reversal (negative sales) the same way as the sale it reverses.
         public static decimal? GpPercent(decimal sales, decimal cost) =>
-            sales == 0 ? null : (sales - cost) / Math.Abs(sales);
+            sales == 0 ? null : (sales - cost) / sales;
 
         public static MarginClassification? Classify(
             IEnumerable<MarginRule> rules,
