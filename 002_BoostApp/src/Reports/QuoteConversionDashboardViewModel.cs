@@ -351,7 +351,6 @@ public class QuoteConversionDashboardViewModel : INotifyPropertyChanged
     private static IEnumerable<IDictionary<string, object?>> RepsOnly(
         IReadOnlyList<IDictionary<string, object?>> perRep) =>
         perRep.Where(r => GetInt(r, "SortOrder") != 0 &&
-                          GetInt(r, "TotalQuoteCount") > 3 &&
                           !string.Equals(GetString(r, "SalesRep"), StoreAverageLabel, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>The per-rep result set's store-average footer row, or null.</summary>

@@ -88,7 +88,7 @@ public class StandardReportTests
         Assert.Equal(0, vm.UnconvertedCount);
         Assert.Equal("25.34%", vm.ConversionRateText);
         var bars = Assert.IsType<RowSeries<double>>(Assert.Single(vm.RepConversionSeries));
-        Assert.Equal([20d, 60d], bars.Values!);
+        Assert.Equal([20d, 60d, 100d], bars.Values!);
         Assert.Single(vm.RepConversionSections);
     }
 
