@@ -279,7 +279,7 @@ namespace Boost.App.Reports
                     // Items are copied into a list while on the UI thread, so the loop below never
                     // enumerates the grid's collection from a background thread.
                     var itemsToExport = dataGrid.ItemsSource ?? (IEnumerable)dataGrid.Items;
-                    gridItems = itemsToExport?.Cast<object>().ToList() ?? new List<object>();
+                    gridItems = itemsToExport?.Cast<object>().Select(o => o is DataRowView drv ? drv.Row : o).ToList() ?? new List<object>();
                 }
             });
             if (overrideCellTags != null && underlyingData != null)
@@ -621,7 +621,7 @@ namespace Boost.App.Reports
                 }
                 else if (dataGrid.ItemsSource is DataView dataView && dataView.Table != null)
                 {
-                    source = dataView.Table.Rows.Cast<DataRow>();
+                    source = dataView.Cast<DataRowView>().Select(v => v.Row).ToList();
                 }
                 else
                 {
