@@ -268,6 +268,11 @@ public sealed partial class QuoteOrderComparisonWindow : BrandWindow, IDisposabl
 
             if (targetScrollViewer != null)
             {
+                // A viewer resting at the end of a narrower extent does not pull the wider one back.
+                if (changedScrollViewer.HorizontalOffset >= changedScrollViewer.ScrollableWidth
+                    && targetScrollViewer.HorizontalOffset > changedScrollViewer.HorizontalOffset)
+                    return;
+
                 targetScrollViewer.ScrollToHorizontalOffset(changedScrollViewer.HorizontalOffset);
             }
         }
