@@ -254,6 +254,27 @@ public class StocktakeScreensTests
         Assert.Null(setup.SaveError);
     }
 
+    [Fact]
+    public async Task SessionHeader_CancelsNothingWhenTheSessionIsReplacedDuringTheConfirmation()
+    {
+        var (service, fake) = Fake<IStocktakeService>.Create();
+        var (polling, _) = Fake<IStocktakePollingClient>.Create();
+        var (cloud, _) = Fake<IStocktakeCloudApiClient>.Create();
+        using var coordinator = new SessionCoordinator(service, cloud, polling, null!, new Navigator());
+        coordinator.CurrentSession = new CloudStocktakeSession { SessionId = "s1", Name = "March", Status = "active" };
+        var (dialogs, dialogsFake) = Fake<IStocktakeDialogs>.Create();
+        dialogsFake.On(nameof(IStocktakeDialogs.ConfirmCancelStocktake), _ =>
+        {
+            coordinator.CurrentSession = new CloudStocktakeSession { SessionId = "s2", Name = "April", Status = "active" };
+            return true;
+        });
+        var header = new SessionHeaderViewModel(coordinator, new Navigator(), service, dialogs);
+
+        await header.CancelStocktakeCommand.ExecuteAsync(null);
+
+        Assert.DoesNotContain(nameof(IStocktakeService.CancelSessionAsync), fake.Calls);
+    }
+
     private sealed class FixedClock(DateTime utc) : TimeProvider
     {
         public override DateTimeOffset GetUtcNow() => new(utc, TimeSpan.Zero);

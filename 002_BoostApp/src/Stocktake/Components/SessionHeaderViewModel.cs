@@ -470,6 +470,13 @@ namespace Boost.App.Stocktake.Components
                 return;
             }
 
+            // The confirmation dialog blocks, and the session may have been replaced or
+            // completed while it was open.
+            if (IsOvertaken(session))
+            {
+                return;
+            }
+
             try
             {
                 var canceled = await WhileBusyAsync<bool>(CancelingBusyText, _coordinator.CancelCurrentSessionAsync);
