@@ -151,6 +151,8 @@ public class StocktakeScreensTests
 
         Assert.False(Row("QTY", ResolutionData.ResQtyAdjustment).IsReady);
         Assert.True(Row("QTY", ResolutionData.ResQtyAdjustment, new AdjustmentConfig { Amount = 2m }).IsReady);
+        // A found roll whose count recorded neither roll nor cut is received as a roll.
+        Assert.True(new Boost.App.Stocktake.Dialogs.ReceiveFormViewModel(new ResolutionData { Id = "r", ItemId = "i" }, new ZenlavoProductRecord { ProductType = "Roll" }, null).RollCutIsRoll);
         var manual = Row("QTY", ResolutionData.ResMiscAdjust);
         Assert.Equal((true, false, "NOT READY - Review"), (manual.NeedsManualReview, manual.IsReady, manual.StatusLabel));
         Assert.Equal(ResolutionData.ResMiscAdjust, ResolutionRowViewModel.NormalizeResolution("other-adj"));

@@ -85,7 +85,7 @@ public sealed partial class ReceiveFormViewModel : AdjustmentDateFormBase
         {
             "Roll" => true,
             "Cut" => false,
-            _ => !IsRollProduct,
+            _ => IsRollProduct,
         };
 
         // The null-forgiving reads of UnitConversion below depend on HasPackageQuantity being true
