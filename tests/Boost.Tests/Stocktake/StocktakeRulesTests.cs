@@ -145,6 +145,8 @@ public class StocktakeRulesTests
         Assert.True(comparison.Changes[3].IsAdded);
         Assert.Equal((20m, 16m, -4m, 1), (comparison.Totals.StartOnHand, comparison.Totals.EndOnHand, comparison.Totals.OnHandDelta, comparison.Totals.LineCountDelta));
         Assert.Equal((1, 1, 1, 1), (comparison.Totals.ItemsChanged, comparison.Totals.ItemsAdded, comparison.Totals.ItemsWrittenOff, comparison.Totals.ItemsMoved));
+        // Two starting lines of one item, told apart by sequence number, compare against the first.
+        Assert.Empty(StocktakeComparisonBuilder.Build([Row("5", 1m), Row("5", 2m) with { InventorySeqNum = 2 }], [Row("5", 1m)], []).Changes);
     }
 
     [Fact]

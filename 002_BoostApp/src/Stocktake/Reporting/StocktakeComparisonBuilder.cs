@@ -11,9 +11,11 @@ public static class StocktakeComparisonBuilder
         IReadOnlyList<InventoryRow> ending,
         IReadOnlyList<CommittedResolution> resolutions)
     {
-        // ToDictionary throws on duplicate item ids, including ids that differ only by case, so
-        // each starting row needs a unique id.
-        var startByKey = starting.ToDictionary(r => r.ItemId, StringComparer.OrdinalIgnoreCase);
+        // Starting rows sharing an item id, including ids that differ only by case, are matched
+        // by the first of those rows.
+        var startByKey = starting
+            .GroupBy(r => r.ItemId, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         var changes = new List<ComparisonChange>();
 
         foreach (var e in ending)
