@@ -156,6 +156,10 @@ public class StocktakeScreensTests
         var manual = Row("QTY", ResolutionData.ResMiscAdjust);
         Assert.Equal((true, false, "NOT READY - Review"), (manual.NeedsManualReview, manual.IsReady, manual.StatusLabel));
         Assert.Equal(ResolutionData.ResMiscAdjust, ResolutionRowViewModel.NormalizeResolution("other-adj"));
+        // A default in another letter case still needs its data block or its review.
+        var writeOff = Row("NOT-FOUND", "write-off");
+        Assert.Equal((false, true), (writeOff.IsReady, writeOff.IsConfigurable));
+        Assert.True(Row("QTY", "manual").NeedsManualReview);
     }
 
     [Fact]

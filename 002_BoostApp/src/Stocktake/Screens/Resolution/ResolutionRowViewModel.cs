@@ -121,8 +121,8 @@ public class ResolutionRowViewModel : INotifyPropertyChanged
     /// </summary>
     public bool IsManualReviewApplicable =>
         !Data.SuccessfulSubmit &&
-        SelectedResolution == ResolutionData.ResMiscAdjust &&
-        NormalizeResolution(Data.DefaultResolution) == ResolutionData.ResMiscAdjust;
+        CanonicalSelection == ResolutionData.ResMiscAdjust &&
+        string.Equals(NormalizeResolution(Data.DefaultResolution), ResolutionData.ResMiscAdjust, System.StringComparison.OrdinalIgnoreCase);
 
     public bool IsManualReviewed => _manualReviewed;
     public bool NeedsManualReview => IsManualReviewApplicable && !_manualReviewed;
@@ -155,7 +155,7 @@ public class ResolutionRowViewModel : INotifyPropertyChanged
         {
             // An unrecognized value, such as a null or unknown default, is never ready.
             if (!IsRecognized) return false;
-            return SelectedResolution switch
+            return CanonicalSelection switch
             {
                 // Plain — always ready if recognized
                 ResolutionData.ResMove or ResolutionData.ResHandledOnPrimary => true,
@@ -176,7 +176,7 @@ public class ResolutionRowViewModel : INotifyPropertyChanged
     /// True only for resolutions that have a Configure flow (show a Configure
     /// button). Plain resolutions don't appear as configurable.
     /// </summary>
-    public bool IsConfigurable => SelectedResolution switch
+    public bool IsConfigurable => CanonicalSelection switch
     {
         ResolutionData.ResFoundInventoryAddNewRecord => true,
         ResolutionData.ResQtyAdjustment or ResolutionData.ResWriteOff => true,
@@ -340,6 +340,12 @@ public class ResolutionRowViewModel : INotifyPropertyChanged
 
     private static ResolutionOption Option(string resolution)
         => new(resolution, ResolutionLabels.ForResolution(resolution));
+
+    // The known spelling of the selection when it matches one ignoring case; otherwise the selection as is.
+    private string CanonicalSelection =>
+        SelectedResolution is not null && KnownResolutions.TryGetValue(SelectedResolution, out var known)
+            ? known
+            : SelectedResolution;
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
