@@ -454,6 +454,10 @@ public sealed partial class SettingsScreenViewModel : ScreenViewModelBase
 						cloudMutationSucceeded |= locationsMutationSucceeded;
 					}
 				}
+				else
+				{
+					failureMessage = "The cloud service is not available, so nothing could be saved. Check your connection and try again.";
+				}
 			}
 			catch (Exception ex)
 			{
