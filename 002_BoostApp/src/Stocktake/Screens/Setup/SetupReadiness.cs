@@ -14,7 +14,7 @@ public sealed class SetupReadiness
     public IReadOnlyList<string> MasterLocationNames { get; init; } = [];
 
     /// <summary>Names of the org's existing sessions, used to keep the default session name unique.</summary>
-    public IReadOnlyList<string> ExistingSessionNames { get; set; } = [];
+    public IReadOnlyList<string> ExistingSessionNames { get; init; } = [];
 
     /// <summary>
     /// Passed to ScopeStepViewModel.Load to decide whether the store filter shows and is required.

@@ -84,6 +84,10 @@ public sealed class SetupReadinessEvaluator
 			};
 		}
 
+		// A failure to list existing sessions isn't fatal - it just degrades to nothing
+		// rather than blocking setup.
+		IReadOnlyList<string> existingSessionNames = await LoadExistingSessionNamesAsync();
+
 		// Only active locations contribute names; inactive ones are dropped here rather than
 		// blocking readiness.
 		var readiness = new SetupReadiness
@@ -92,12 +96,8 @@ public sealed class SetupReadinessEvaluator
 			OrgSettings = orgSettingsData,
 			MasterLocationNames = masterLocations.Where(l => l.IsActive).Select(l => l.ZenlavoLocationName).ToList(),
 			StoresAreSeparatePremises = orgSettingsData.StoresAreSeparatePremises,
+			ExistingSessionNames = existingSessionNames,
 		};
-
-		// A failure to list existing sessions isn't fatal - it just degrades to nothing
-		// rather than blocking setup.
-		IReadOnlyList<string> existingSessionNames = await LoadExistingSessionNamesAsync();
-		readiness.ExistingSessionNames = existingSessionNames;
 
 		return readiness;
 	}
