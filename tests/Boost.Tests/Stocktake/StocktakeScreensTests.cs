@@ -258,6 +258,17 @@ public class StocktakeScreensTests
             fake.Calls.Where(c => c is "CreateSessionAsync" or "UpdateSessionConfigAsync" or "CancelDraftSessionAsync"));
         Assert.Equal(["s1"], cancelled);
         Assert.Null(setup.SaveError);
+
+        // Once the stocktake has started, a rename on the way back saves nothing.
+        fake.On(nameof(IStocktakeService.UploadStocktakeItemsAsync), _ => StocktakeUploadResult.Ok())
+            .On(nameof(IStocktakeService.RecordSkippedItemsAsync), _ => true);
+        setup.Start.Prepare(new CloudStocktakeSession { SessionId = "s2", Name = "April" }, new StocktakeSessionOptions(), new SetupSummaryInput { SessionName = "April" }, setup.DataChecks);
+        await setup.Start.StartCommand.ExecuteAsync(null);
+        setup.BackCommand.Execute(null);
+        setup.Scope.SessionName = "May";
+        await setup.NextCommand.ExecuteAsync(null);
+        Assert.Equal(["s1"], cancelled);
+        Assert.Equal(2, fake.Calls.Count(c => c == "CreateSessionAsync"));
     }
 
     [Fact]

@@ -367,6 +367,9 @@ public sealed partial class SetupScreenViewModel : ScreenViewModelBase
     /// </summary>
     private async Task<bool> SaveDraftAsync(StocktakeFilterCriteria criteria, StocktakeSessionOptions options)
     {
+        // Once the stocktake has started its session is fixed, so nothing is created, cancelled or updated.
+        if (_started)
+            return true;
         try
         {
             var name = Scope.SessionName.Trim();
