@@ -70,12 +70,13 @@ public class StocktakeMasterLocationsConfiguration : IEntityTypeConfiguration<St
                .IsRequired()
                .HasDefaultValueSql("GETUTCDATE()");
 
-        // With a store default of true, EF Core treats a false value as unset on insert, so new
-        // rows come out active unless that is changed.
+        // The store default of true applies to inserts made outside EF Core; EF Core always sends
+        // the IsActive value, so a false value is kept on insert.
         builder.Property(e => e.IsActive)
                .HasColumnName("IsActive")
                .HasColumnType("bit")
                .IsRequired()
-               .HasDefaultValue(true);
+               .HasDefaultValue(true)
+               .ValueGeneratedNever();
     }
 }
