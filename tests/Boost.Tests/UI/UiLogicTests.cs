@@ -57,6 +57,7 @@ public class UiLogicTests
         Assert.Equal(MonthEntryStatus.Valid, MonthYearRange.Evaluate("12/26", max, out _));
         Assert.Equal(MonthEntryStatus.Future, MonthYearRange.Evaluate("0127", max, out _));
         Assert.Equal(MonthEntryStatus.Invalid, MonthYearRange.Evaluate("1325", max, out _));
+        Assert.Equal(MonthEntryStatus.Invalid, MonthYearRange.Evaluate("\u0660\u0666\u0662\u0665", max, out _));
         Assert.Equal(MonthEntryStatus.Incomplete, MonthYearRange.Evaluate("06/", max, out _));
         Assert.Equal(MonthEntryStatus.Empty, MonthYearRange.Evaluate(null, max, out _));
         Assert.Equal("06/2", MonthYearRange.FormatEntry("062"));

@@ -154,7 +154,7 @@ public static partial class MonthYearRange
     /// and a two-digit year separated by a slash, is a complete month and year; the
     /// beginnings of such an entry are incomplete, and anything else is invalid.
     /// </summary>
-    [GeneratedRegex(@"^(?:(?<month>\d{2})/?|(?<month>\d)/)(?<year>\d{2})$")]
+    [GeneratedRegex(@"^(?:(?<month>[0-9]{2})/?|(?<month>[0-9])/)(?<year>[0-9]{2})$")]
     private static partial Regex CompleteEntry();
 
     /// <summary>
