@@ -278,11 +278,14 @@ namespace Boost.App.UI.Components
         {
             // Two-digit and four-digit years are both accepted.
             string[] formats = ["dd/MM/yy", "dd/MM/yyyy"];
+            // Two-digit years follow the same 79/80 cutoff as ConvertDisplayToDateVar.
+            CultureInfo parseCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            parseCulture.DateTimeFormat.Calendar.TwoDigitYearMax = 2079;
 
             if (DateTime.TryParseExact(
                     DateInputControl.Text,
                     formats,
-                    CultureInfo.InvariantCulture,
+                    parseCulture,
                     DateTimeStyles.None,
                     out DateTime parsedDate))
             {
