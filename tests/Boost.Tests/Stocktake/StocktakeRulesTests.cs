@@ -138,6 +138,8 @@ public class StocktakeRulesTests
         Assert.Equal([("1", 8m, "A1"), ("2", 0m, "A1"), ("3", 4m, "C3"), ("4", 1m, "A1"), ("9", 3m, "B7")], ending.Select(r => (r.ItemId, r.OnHand, r.Location)));
         Assert.Equal((7m, 1m, 16m), (ending[0].Available, ending[0].Reserved, ending[0].GrossValue));
         Assert.True(ending[4].IsFoundLine);
+        // Resolutions of one item in two letter cases: the later one decides.
+        Assert.Equal(3m, StocktakeEndingProjection.Project([Row("a", 1m)], [], [Resolved("a", "QTY-ADJ", 2m), Resolved("A", "QTY-ADJ", 3m)])[0].OnHand);
 
         var comparison = StocktakeComparisonBuilder.Build(starting, ending, resolutions);
         Assert.Equal(["1", "2", "3", "9"], comparison.Changes.Select(c => c.Key));

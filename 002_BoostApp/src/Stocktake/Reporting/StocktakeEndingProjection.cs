@@ -34,7 +34,7 @@ namespace Boost.App.Stocktake.Reporting
             // Matching on ItemId ignores case.
             var byItem = resolutions
                 .Where(r => !string.IsNullOrEmpty(r.ItemId))
-                .GroupBy(r => r.ItemId!)
+                .GroupBy(r => r.ItemId!, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.Last(), StringComparer.OrdinalIgnoreCase);
 
             var projected = new List<InventoryRow>();
