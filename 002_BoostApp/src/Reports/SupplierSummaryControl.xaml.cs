@@ -752,7 +752,10 @@ namespace Boost.App.Reports
         private void SetCalendarDate()
         {
             string[] formats = ["dd/MM/yy", "dd/MM/yyyy"];
-            if (DateTime.TryParseExact(LastInvoiceDateFilter.Text, formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateValue))
+            // Two-digit years follow the same 79/80 cutoff as the date input's own conversion.
+            CultureInfo parseCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            parseCulture.DateTimeFormat.Calendar.TwoDigitYearMax = 2079;
+            if (DateTime.TryParseExact(LastInvoiceDateFilter.Text, formats, parseCulture, DateTimeStyles.None, out var dateValue))
             {
                 // Two-digit years 00 to 79 map to 2000 to 2079, and 80 to 99 map to 1980 to 1999.
                 // For example, "05/03/79" becomes 05/03/2079.
