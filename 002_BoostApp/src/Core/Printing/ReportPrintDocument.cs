@@ -1,7 +1,15 @@
+using System.Collections.Generic;
+
 namespace Boost.App.Core.Printing;
 
 /// <summary>
-/// One column of a <see cref="PrintTable"/> block — its header text, how its cells align, and whether it may be
-/// chunked. <see cref="KeepWhole"/> marks a column that must never be split.
+/// A fully composed report ready to print — the cover header (product title, version, company, optional page subtitle),
+/// the ordered parameter strip, and the body <see cref="PrintBlock"/>s.
 /// </summary>
-public sealed record PrintColumn(string Header, PrintAlignment Alignment = PrintAlignment.Left, bool KeepWhole = false);
+public sealed record ReportPrintDocument(
+    string Title,
+    string VersionLabel,
+    string CompanyName,
+    IReadOnlyList<(string Label, string Value)> ParameterLines,
+    IReadOnlyList<PrintBlock> Blocks,
+    string PageSubtitle = null);
