@@ -21,7 +21,7 @@ public sealed partial class RulesStepViewModel : ObservableObject
     /// <summary>Count by Location.</summary>
     [ObservableProperty] private bool _locationEnforcement;
 
-    /// <summary>Multi-select over master list names; required when <see cref="LocationEnforcement"/> is on.</summary>
+    /// <summary>Multi-select over master list names: the locations that <see cref="VerifyEmptyLocations"/> checks.</summary>
     [ObservableProperty] private ObservableCollection<SelectableFilterItem> _scopeLocations = new();
 
     /// <summary>Assign locations; only kept while Count by Location is on and the master list has entries.</summary>
