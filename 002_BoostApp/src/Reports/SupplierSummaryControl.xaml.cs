@@ -5,6 +5,7 @@ using Boost.App.UI.Components;
 using Boost.App.UI.Windows;
 using Boost.App.Core;
 using Boost.App.Reports.Components;
+using Boost.App.UI.Behaviors;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -753,9 +754,7 @@ namespace Boost.App.Reports
         {
             string[] formats = ["dd/MM/yy", "dd/MM/yyyy"];
             // Two-digit years follow the same 79/80 cutoff as the date input's own conversion.
-            CultureInfo parseCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-            parseCulture.DateTimeFormat.Calendar.TwoDigitYearMax = 2079;
-            if (DateTime.TryParseExact(LastInvoiceDateFilter.Text, formats, parseCulture, DateTimeStyles.None, out var dateValue))
+            if (DateTime.TryParseExact(LastInvoiceDateFilter.Text, formats, DateInput.TwoDigitYearCulture, DateTimeStyles.None, out var dateValue))
             {
                 // Two-digit years 00 to 79 map to 2000 to 2079, and 80 to 99 map to 1980 to 1999.
                 // For example, "05/03/79" becomes 05/03/2079.

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
@@ -69,6 +70,19 @@ public class DateInput : TextBox
     /// For example, 80–99 become 1980–1999, and 00–79 become 2000–2079.
     /// </summary>
     private const int YEAR_BOUNDARY = 79; // Years > 79 are 1900s, <= 79 are 2000s
+
+    /// <summary>
+    /// Reads dd/MM/yy text with the same two-digit-year window, so a calendar shows the year that
+    /// the conversion stores.
+    /// </summary>
+    internal static readonly CultureInfo TwoDigitYearCulture = CreateTwoDigitYearCulture();
+
+    private static CultureInfo CreateTwoDigitYearCulture()
+    {
+        CultureInfo culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        culture.DateTimeFormat.Calendar.TwoDigitYearMax = 2000 + YEAR_BOUNDARY;
+        return culture;
+    }
 
     // Dependency Properties
     /// <summary>Identifies the DefaultDateVar dependency property.</summary>

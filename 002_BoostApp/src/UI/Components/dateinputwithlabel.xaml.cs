@@ -278,14 +278,12 @@ namespace Boost.App.UI.Components
         {
             // Two-digit and four-digit years are both accepted.
             string[] formats = ["dd/MM/yy", "dd/MM/yyyy"];
-            // Two-digit years follow the same 79/80 cutoff as ConvertDisplayToDateVar.
-            CultureInfo parseCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-            parseCulture.DateTimeFormat.Calendar.TwoDigitYearMax = 2079;
 
             if (DateTime.TryParseExact(
                     DateInputControl.Text,
                     formats,
-                    parseCulture,
+                    // Two-digit years follow the same 79/80 cutoff as ConvertDisplayToDateVar.
+                    DateInput.TwoDigitYearCulture,
                     DateTimeStyles.None,
                     out DateTime parsedDate))
             {
