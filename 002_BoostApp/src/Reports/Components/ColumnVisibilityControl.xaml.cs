@@ -61,10 +61,9 @@ public partial class ColumnVisibilityControl : UserControl
 		{
 			// The stored value is an array snapshot, so later changes to the caller's sequence do
 			// not affect it.
+			// The set is what filters chips. The property-changed callback refreshes it, also when
+			// the dependency property is set directly, for example from XAML.
 			this.SetValue( RequiredColumnsProperty, value.ToArray() );
-			// The set is what filters chips. Setting the dependency property directly, for example
-			// from XAML, refreshes the set through the property-changed callback.
-			this._requiredColumnsSet = [ ..value ];
 		}
 	}
 
