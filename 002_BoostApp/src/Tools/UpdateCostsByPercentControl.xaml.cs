@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -108,7 +109,8 @@ namespace Boost.App.Tools
                     return;
                 }
 
-                string[] lines = await Task.Run(() => File.ReadAllLines(filePath));
+                Encoding encoding = UpdateCostsByPercentRules.FileEncoding(await File.ReadAllBytesAsync(filePath));
+                string[] lines = await Task.Run(() => File.ReadAllLines(filePath, encoding));
 
                 // Line 0 is always the header, so fewer than two lines means no records to change.
                 if (lines.Length < 2)
@@ -173,7 +175,7 @@ namespace Boost.App.Tools
                     UpdateCostsByPercentRules.ProcessCsv(lines, rollColIndex, cutColIndex, rollPct, cutPct));
 
                 // Overwrites the source file; no backup is kept.
-                await Task.Run(() => File.WriteAllLines(filePath, updatedLines));
+                await Task.Run(() => File.WriteAllLines(filePath, updatedLines, encoding));
 
                 _globalLoadingService?.Reset();
                 UpdateButton.IsEnabled = true;

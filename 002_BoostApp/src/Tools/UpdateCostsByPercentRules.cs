@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text;
 
 namespace Boost.App.Tools;
 
@@ -102,6 +103,30 @@ internal static class UpdateCostsByPercentRules
         return isQuoted
             ? "\"" + newValueStr + "\""
             : newValueStr;
+    }
+
+    /// <summary>
+    /// The file's own encoding, so it is written back as it was read: UTF-8, with its byte order
+    /// mark if it had one, when the bytes are valid UTF-8; otherwise the ANSI code page that a
+    /// legacy price list is saved in.
+    /// </summary>
+    internal static Encoding FileEncoding(byte[] bytes)
+    {
+        if (bytes.AsSpan().StartsWith(Encoding.UTF8.Preamble))
+        {
+            return Encoding.UTF8;
+        }
+
+        try
+        {
+            new UTF8Encoding(false, true).GetCharCount(bytes);
+            return new UTF8Encoding(false);
+        }
+        catch (DecoderFallbackException)
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            return Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.ANSICodePage);
+        }
     }
 
     /// <summary>

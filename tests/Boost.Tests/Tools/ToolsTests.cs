@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text;
 using Boost.App.Core.Services;
 using Boost.App.Stocktake;
 using Boost.App.Tools;
@@ -142,5 +143,18 @@ public class ToolsTests
         Assert.Equal("B,\"11.0\",0,plain", updated[2]);
         Assert.Equal(["C,abc,", "D"], updated[3..]);
         Assert.Equal((2, 1), (rolls, cuts));
+
+        // As the control does: the file is read and written back in its own encoding, so a legacy
+        // ANSI price list keeps its accented letters and a UTF-8 one its byte order mark.
+        using var dir = new TempDir();
+        var path = Path.Combine(dir.Path, "prices.csv");
+        var text = "Item,Roll,Cut,Note\nA,10,8,Caf";
+        foreach (byte[] original in new byte[][] { [.. Encoding.ASCII.GetBytes(text), 0xE9], [.. Encoding.UTF8.Preamble, .. Encoding.UTF8.GetBytes(text + "é")] })
+        {
+            File.WriteAllBytes(path, original);
+            var encoding = UpdateCostsByPercentRules.FileEncoding(File.ReadAllBytes(path));
+            File.WriteAllLines(path, UpdateCostsByPercentRules.ProcessCsv(File.ReadAllLines(path, encoding), 1, 2, 0m, 0m).Lines, encoding);
+            Assert.Equal([.. original, (byte)'\n'], File.ReadAllBytes(path));
+        }
     }
 }
