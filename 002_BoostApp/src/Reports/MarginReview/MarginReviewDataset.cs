@@ -159,11 +159,10 @@ public sealed class MarginReviewDataset
         // range on an empty database is still a reasonable run.
         var maxCostingSeq = orders.AsEnumerable().Max(o => o.Field<int?>("CostingSeq"));
 
-        // The excluded count is what is left after taking off both the included orders and the
-        // shared-invoice ones, so an order flagged both Excluded and shared is subtracted twice
-        // and the figure can come out lower than the rows actually left out.
+        // The excluded count is what is left after taking off the included orders and the excluded
+        // shared-invoice ones; a shared order that is included is already taken off with the first.
         return new MarginReviewDataset(summary, detailed, members, memberLines, maxCostingSeq,
-            excludedCount: orders.Rows.Count - included.Count - orders.AsEnumerable().Count(IsSharedInvoice),
+            excludedCount: orders.Rows.Count - included.Count - orders.AsEnumerable().Count(o => o.Field<bool>("Excluded") && IsSharedInvoice(o)),
             sharedInvoiceCount: orders.AsEnumerable().Count(IsSharedInvoice));
     }
 
